@@ -1,0 +1,17 @@
+using MySqlX.XDevAPI.Common;
+
+namespace MySqlX.XDevAPI.Relational
+{
+  /// <summary>
+  /// Rows returned by a plain SQL statement, read like table rows.
+  /// </summary>
+  public class SqlResult : InternalRowResult
+  {
+    public bool HasData => true;
+
+    public bool NextResult()
+    {
+      return true;
+    }
+  }
+}
