@@ -138,10 +138,7 @@ namespace MySql.Data.Common
       if (PlatformUtility.IsWindows())
         throw new InvalidOperationException("Unix sockets are not supported on Windows.");
 
-      Type endPointType = Type.GetType("Mono.Unix.UnixEndPoint, Mono.Posix");
-      if (endPointType == null)
-        throw new InvalidOperationException("Unix sockets are not supported on this platform.");
-      EndPoint endPoint = (EndPoint)Activator.CreateInstance(endPointType, server);
+      EndPoint endPoint = new UnixEndPoint(server);
 
       Socket socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified);
       SetKeepAlive(socket, keepAlive);

@@ -28,7 +28,7 @@ namespace MySql.Data.Common
       int num = bytes.Length;
       // Two bytes for the address family, the name bytes, then a zero terminator: "a.sock" needs
       // 9.
-      SocketAddress socketAddress = new SocketAddress(AddressFamily.Unknown, num + 3);
+      SocketAddress socketAddress = new SocketAddress(AddressFamily.Unix, num + 3);
       for (int index = 0; index < num; ++index)
         socketAddress[2 + index] = bytes[index];
       socketAddress[2 + num] = (byte)0;

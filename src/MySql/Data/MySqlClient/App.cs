@@ -48,26 +48,29 @@ namespace MySql.Data.MySqlClient
   {
     public MySqlError(string level, int code, string message)
     {
+      _level = level;
+      _code = code;
+      _message = message;
     }
     readonly string _level;
 
     public string Level
     {
-      get { return null; }
+      get { return _level; }
     }
 
     readonly int _code;
 
     public int Code
     {
-      get { return 0; }
+      get { return _code; }
     }
 
     readonly string _message;
 
     public string Message
     {
-      get { return null; }
+      get { return _message; }
     }
   }
 }

@@ -116,7 +116,7 @@ namespace MySql.Data.MySqlClient
 		/// </summary>
 		public int Number
 		{
-			get { return 0; }
+			get { return _errorCode != 0 ? (int)_errorCode : _isTransient; }
 		}
 
 		/// <summary>
@@ -124,7 +124,7 @@ namespace MySql.Data.MySqlClient
 		/// </summary>
 		internal bool IsFatal
 		{
-			get { return true; }
+			get { return _isFatal; }
 		}
 		
 		/// <summary>
@@ -142,14 +142,14 @@ namespace MySql.Data.MySqlClient
 		/// </summary>
 		public string SqlState
 		{
-			get { return null; }
-			private set { }
+			get { return _sqlState; }
+			private set { _sqlState = value; }
 		}
 
 		public uint Code
 		{
-			get { return 0u; }
-			private set { }
+			get { return _errorCode; }
+			private set { _errorCode = value; }
 		}
 		
 		#endregion

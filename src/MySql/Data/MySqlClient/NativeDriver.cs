@@ -114,9 +114,10 @@ namespace MySql.Data.MySqlClient
     {
       MySqlPacket p = new MySqlPacket(Encoding);
       p.WriteByte(0x02);
-      p.WriteString(dbName);
+      p.WriteStringNoNull(dbName);
 
       // now write this to the network
+      stream.SequenceByte = 0;
       SendPacket(p);
 
       // Read in the next packet to confirm
@@ -135,13 +136,9 @@ namespace MySql.Data.MySqlClient
       if (stream != null)
         stream.Close();
 
-      if (owner.Settings.ConnectionProtocol == MySqlConnectionProtocol.Sockets ||
-      owner.Settings.ConnectionProtocol == MySqlConnectionProtocol.Tcp)
-      {
-        NativeStream3 stream = new NativeStream3();
-        stream.Open(owner.Settings, false);
-        baseStream = stream;
-      }
+      NativeStream3 nativeStream = new NativeStream3();
+      nativeStream.Open(owner.Settings, false);
+      baseStream = nativeStream;
 
       stream = new MySqlStream(owner.Encoding);
       stream.Open(baseStream);
@@ -151,6 +148,7 @@ namespace MySql.Data.MySqlClient
 
       var invoker = HandshakeData.Parse(packet);
       version = invoker.Version;
+      encryptionSeed = invoker.Seed;
 
       // Only servers newer than 5.0 send this extra byte; 5.0 and older go straight to the thread
       // id.
@@ -180,15 +178,16 @@ namespace MySql.Data.MySqlClient
         | ClientFlags.LONG_FLAG                               // Standard long column flags.  The old ones are useless even if we wanted to use them... which we don't.
         | ClientFlags.TRANSACTIONS                            // We know about transactions
         | ClientFlags.SECURE_CONNECTION                       // We can handle the newer password hashing.
-        | ClientFlags.MULTI_RESULTS;                          // Support multiple resultsets
+        | ClientFlags.MULTI_RESULTS                           // Support multiple resultsets
+        | ClientFlags.MULTI_STATEMENTS;
 
       if (reset)
       {
         MySqlPacket resetPacket = owner.CreateAuthResetPacket();
         SendPacket(resetPacket);
         MySqlPacket resetResponse = ReadPacket();
-        byte marker = resetResponse.PeekByte();
-        if (marker != 0xFE && marker != 0x00)
+        byte resetMarker = resetResponse.PeekByte();
+        if (resetMarker != 0xFE && resetMarker != 0x00)
           return;
       }
 
@@ -212,7 +211,7 @@ namespace MySql.Data.MySqlClient
         connectionFlags |= ClientFlags.INTERACTIVE;
 
       // Without FOUND_ROWS the server reports rows changed instead of rows matched.
-      if (owner.Settings.useAffectedRows)
+      if (owner.Settings.UseAffectedRows)
         connectionFlags &= ~ClientFlags.FOUND_ROWS;
       else
         connectionFlags |= ClientFlags.FOUND_ROWS;
@@ -256,7 +255,7 @@ namespace MySql.Data.MySqlClient
       try
       {
         // Each command starts a new packet sequence at 0.
-        stream.SeqByte = 0;
+        stream.SequenceByte = 0;
 
         packet.Truncate(0);
         packet.WriteByte(0x7f);
@@ -274,7 +273,7 @@ namespace MySql.Data.MySqlClient
     public void SendQuery(MySqlPacket queryPacket)
     {
       // Send execute query command
-      stream.SeqByte = 0;
+      stream.SequenceByte = 0;
       SendPacket(queryPacket);
     }
 
@@ -287,6 +286,7 @@ namespace MySql.Data.MySqlClient
         {
           packet.Truncate(0);
           packet.WriteByte(0x01);
+          stream.SequenceByte = 0;
           SendPacket(packet);
         }
         catch (Exception ex)
@@ -309,12 +309,12 @@ namespace MySql.Data.MySqlClient
     {
       try
       {
-        stream.SeqByte = 0;
+        stream.SequenceByte = 0;
 
         MySqlPacket packet = new MySqlPacket(Encoding);
         packet.Truncate(0);
         // ping command is 1 byte (plus packet header)
-        packet.WritePascalString("1");
+        packet.WriteByte(0x0e);
 
         stream.SendPacket(packet);
 
@@ -355,6 +355,20 @@ namespace MySql.Data.MySqlClient
       insertedId = packet.ReadFieldLength();
 
       return (int)packet.ReadInteger(3);           // warnings
+    }
+
+    // Reads a result's header: its column count, or 0 for an OK packet, whose counts are returned.
+    public int ReadResult(ref ulong affectedRows, ref long lastInsertId)
+    {
+      packet = ReadPacket();
+      if (packet.PeekByte() != 0)
+        return (int)packet.ReadFieldLength();
+      var ok = OkPacket.Parse(packet);
+      affectedRows = ok.AffectedRows;
+      lastInsertId = (long)ok.LastInsertId;
+      warnings = ok.WarningCount;
+      serverStatus = ok.ServerStatusFlags;
+      return 0;
     }
 
     private void EnsureReplaceStatement(string sql)
@@ -404,7 +418,7 @@ namespace MySql.Data.MySqlClient
 
     public void SkipColumnValue(MySql.Data.Types.IMySqlValue valObject)
     {
-      int len = (int)packet.ReadPackedUInt32();
+      int len = (int)packet.ReadFieldLength();
       packet.Position += len;
     }
 
@@ -523,7 +537,13 @@ namespace MySql.Data.MySqlClient
     {
       packet = ReadPacket();
       if (packet.IsLastPacket)
+      {
+        // the EOF packet's status tells whether more result sets follow
+        packet.ReadByte();
+        warnings = packet.ReadInteger(2);
+        serverStatus = (ServerStatusFlags)packet.ReadInteger(2);
         return false;
+      }
 
       nullMap = null;
       // A positive statement id means a binary row with a null bitmap; with 0 the null map stays

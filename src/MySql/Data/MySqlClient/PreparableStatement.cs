@@ -20,6 +20,7 @@ namespace MySql.Data.MySqlClient
     private int nullMapPosition;
     private int numberOfParameters;
 
+    public PreparableStatement(MySqlCommand command, string text) : base(command, text) { }
 
     public int ExecutionCount
     {

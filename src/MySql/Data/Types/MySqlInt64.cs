@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using MySql.Data.Common;
 using MySql.Data.MySqlClient;
 
 namespace MySql.Data.Types

@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Text;
 using System.Globalization;
+using MySql.Data.Common;
 using MySql.Data.MySqlClient;
 
 namespace MySql.Data.Types 

@@ -1,0 +1,9 @@
+using System;
+
+namespace MySql.Data.Common
+{
+  internal static class PlatformUtility
+  {
+    public static bool IsWindows() => OperatingSystem.IsWindows();
+  }
+}

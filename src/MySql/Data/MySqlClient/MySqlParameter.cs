@@ -1,0 +1,67 @@
+using System;
+using System.Data;
+using System.Data.Common;
+using MySql.Data.Types;
+
+namespace MySql.Data.MySqlClient
+{
+  public sealed class MySqlParameter : DbParameter
+  {
+    private MySqlDbType? mySqlDbType;
+
+    public MySqlParameter() { }
+
+    public MySqlParameter(string parameterName, object value)
+    {
+      ParameterName = parameterName;
+      Value = value;
+    }
+
+    public override string ParameterName { get; set; }
+    public override object Value { get; set; }
+    public override ParameterDirection Direction { get; set; } = ParameterDirection.Input;
+    public override bool IsNullable { get; set; }
+    public override int Size { get; set; }
+    public override string SourceColumn { get; set; }
+    public override bool SourceColumnNullMapping { get; set; }
+
+    // taken from the value unless set
+    public MySqlDbType MySqlDbType
+    {
+      get
+      {
+        if (mySqlDbType != null)
+          return mySqlDbType.Value;
+        switch (Type.GetTypeCode(Value?.GetType()))
+        {
+          case TypeCode.Boolean: case TypeCode.Byte: case TypeCode.SByte: case TypeCode.Int16: case TypeCode.UInt16:
+          case TypeCode.Int32: case TypeCode.UInt32: case TypeCode.Int64:
+            return MySqlDbType.Int64;
+          case TypeCode.Single:
+            return MySqlDbType.Float;
+          default:
+            return MySqlDbType.VarString;
+        }
+      }
+      set { mySqlDbType = value; }
+    }
+
+    public override DbType DbType
+    {
+      get { return MySqlDbType == MySqlDbType.Int64 ? DbType.Int64 : MySqlDbType == MySqlDbType.Float ? DbType.Single : DbType.String; }
+      set { MySqlDbType = value == DbType.Int64 ? MySqlDbType.Int64 : value == DbType.Single ? MySqlDbType.Float : MySqlDbType.VarString; }
+    }
+
+    public override void ResetDbType() => mySqlDbType = null;
+
+    internal IMySqlValue ValueObject => MySqlField.GetIMySqlValue(MySqlDbType);
+
+    internal void Serialize(MySqlPacket packet, bool binary)
+    {
+      if (Value == null || Value == DBNull.Value)
+        packet.WriteStringNoNull("NULL");
+      else
+        ValueObject.WriteValue(packet, binary, Value, Size);
+    }
+  }
+}
