@@ -115,6 +115,8 @@ namespace MySql.Data.Tests
       var syntax = Assert.Throws<MySqlException>(() => Scalar(connection, "SELEC 1"));
       Assert.Equal(1064, syntax.Number);
       Assert.Equal("42000", syntax.SqlState);
+      // an error after a first result set ends the results
+      Assert.Throws<MySqlException>(() => Scalar(connection, "SELECT 1; SELEC 2"));
       Assert.Equal(1L, Scalar(connection, "SELECT 1"));
 
       var unreachable = Assert.Throws<MySqlException>(() => Open("server=127.0.0.1;port=1;user id=test;password=test"));

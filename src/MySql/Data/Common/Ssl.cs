@@ -139,6 +139,17 @@ namespace MySql.Data.Common
     private bool ServerCheckValidation(object sender, X509Certificate certificate,
       X509Chain chain, SslPolicyErrors sslPolicyErrors)
     {
+      // a server certificate issued by the CA that SslCa names is trusted
+      if (this.settings.SslCa != null && (sslPolicyErrors & SslPolicyErrors.RemoteCertificateChainErrors) != 0)
+      {
+        chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+        chain.ChainPolicy.CustomTrustStore.Add(new X509Certificate2(this.ResolvePath(this.settings.SslCa, true)));
+        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+        if (chain.Build(new X509Certificate2(certificate)))
+        {
+          sslPolicyErrors &= ~SslPolicyErrors.RemoteCertificateChainErrors;
+        }
+      }
       if (sslPolicyErrors == SslPolicyErrors.None)
       {
         return true;

@@ -29,6 +29,10 @@ namespace MySql.Data.MySqlClient
         {
             // The wrapped stream is kept exactly as passed in, with no null check at this point.
             this.baseStream = baseStream;
+            cache = new MemoryStream();
+            localByte = new byte[1];
+            lengthBytes = new byte[7];
+            inBufferRef = new WeakReference(null);
         }
 
         #region Stream Overrides
@@ -48,13 +52,13 @@ namespace MySql.Data.MySqlClient
         public override bool CanSeek
         {
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            get { return true; }
+            get { return false; }
         }
 
         public override long Length
         {
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-            get { return 0; }
+            get { throw new NotSupportedException(); }
         }
 
         public override long Position
@@ -62,29 +66,32 @@ namespace MySql.Data.MySqlClient
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             get
             {
-                return 0;
+                throw new NotSupportedException();
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             set
             {
+                throw new NotSupportedException();
             }
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override void Close()
         {
+            baseStream.Close();
+            base.Close();
         }
         
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override void SetLength(long value)
         {
-
+            throw new NotSupportedException();
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override int ReadByte()
         {
-            return 0;
+            return Read(localByte, 0, 1) == 0 ? -1 : localByte[0];
         }
 
         public override bool CanTimeout
@@ -92,7 +99,7 @@ namespace MySql.Data.MySqlClient
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             get
             {
-                return true;
+                return baseStream.CanTimeout;
             }
         }
 
@@ -101,11 +108,12 @@ namespace MySql.Data.MySqlClient
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             get
             {
-                return 0;
+                return baseStream.ReadTimeout;
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             set
             {
+                baseStream.ReadTimeout = value;
             }
         }
 
@@ -114,11 +122,12 @@ namespace MySql.Data.MySqlClient
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             get
             {
-                return 0;
+                return baseStream.WriteTimeout;
             }
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
             set
             {
+                baseStream.WriteTimeout = value;
             }
         }
 
@@ -127,34 +136,82 @@ namespace MySql.Data.MySqlClient
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override int Read(byte[] buffer, int offset, int count)
         {
-            return 0;
+            if (InputDone())
+                PrepareNextPacket();
+            int n = Math.Min(count, maxInPos - inPos);
+            Array.Copy(inBuffer, inPos, buffer, offset, n);
+            inPos += n;
+            return n;
         }
 
+        // header: 3-byte compressed length, sequence byte, 3-byte uncompressed length (0 when sent as is)
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void PrepareNextPacket()
         {
+            ReadFromStream(lengthBytes, 0, 7);
+            int compressedLength = lengthBytes[0] | lengthBytes[1] << 8 | lengthBytes[2] << 16;
+            int unCompressedLength = lengthBytes[4] | lengthBytes[5] << 8 | lengthBytes[6] << 16;
+            int length = unCompressedLength == 0 ? compressedLength : unCompressedLength;
+            inBuffer = inBufferRef.Target as byte[];
+            if (inBuffer == null || inBuffer.Length < length)
+            {
+                inBuffer = new byte[length];
+                inBufferRef.Target = inBuffer;
+            }
+            inPos = 0;
+            maxInPos = length;
+            if (unCompressedLength == 0)
+                ReadFromStream(inBuffer, 0, length);
+            else
+                ReadNextPacket(compressedLength);
         }
 
+        // a zlib payload: a 2-byte header, the deflate data, a checksum that is not checked
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void ReadNextPacket(int length)
         {
+            byte[] compressed = new byte[length];
+            ReadFromStream(compressed, 0, length);
+            compInStream = new DeflateStream(new MemoryStream(compressed, 2, length - 2), CompressionMode.Decompress);
+            for (int read = 0, n; read < maxInPos; read += n)
+                if ((n = compInStream.Read(inBuffer, read, maxInPos - read)) == 0)
+                    throw new EndOfStreamException();
         }
 
+        // null when compressing would not make the payload smaller
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private MemoryStream CompressCache()
         {
-            return null;
+            if (cache.Length < 50)
+                return null;
+            var compressed = new MemoryStream();
+            using (var zlib = new ZLibStream(compressed, CompressionLevel.Optimal, true))
+                cache.WriteTo(zlib);
+            return compressed.Length < cache.Length ? compressed : null;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private int ReadFromStream(byte[] buffer, int offset, int count)
         {
-            return 0;
+            for (int read = 0, n; read < count; read += n)
+                if ((n = baseStream.Read(buffer, offset + read, count - read)) == 0)
+                    throw new EndOfStreamException();
+            return count;
         }
 
+        // the packet takes the sequence number of the first packet it carries
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void CompressAndSendCache()
         {
+            MemoryStream compressed = CompressCache();
+            MemoryStream payload = compressed ?? cache;
+            int unCompressedLength = compressed == null ? 0 : (int)cache.Length;
+            byte[] header = {
+                (byte)payload.Length, (byte)(payload.Length >> 8), (byte)(payload.Length >> 16), cache.GetBuffer()[3],
+                (byte)unCompressedLength, (byte)(unCompressedLength >> 8), (byte)(unCompressedLength >> 16) };
+            baseStream.Write(header, 0, header.Length);
+            payload.WriteTo(baseStream);
+            cache.SetLength(0);
         }
 
         #region Stream Overrides
@@ -162,28 +219,35 @@ namespace MySql.Data.MySqlClient
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override void Flush()
         {
+            if (cache.Length > 0)
+                CompressAndSendCache();
+            baseStream.Flush();
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private bool InputDone()
         {
-            return true;
+            return inPos >= maxInPos;
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override void WriteByte(byte value)
         {
+            localByte[0] = value;
+            Write(localByte, 0, 1);
         }
 
+        // writes are cached until Flush sends them as one packet
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override void Write(byte[] buffer, int offset, int count)
         {
+            cache.Write(buffer, offset, count);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override long Seek(long offset, SeekOrigin origin)
         {
-            return 0;
+            throw new NotSupportedException();
         }
 
         #endregion

@@ -57,8 +57,7 @@ namespace MySql.Data.MySqlClient
     AutoCommitMode = 2,
     MoreResults = 8,
     // not sent by the server in its status word
-    AnonymousUser = 0x10000,
-    SupportsCompress = 0x20000
+    AnonymousUser = 0x10000
   }
 
   internal enum AuthenticationMarker : byte

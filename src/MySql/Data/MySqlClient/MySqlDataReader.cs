@@ -35,7 +35,7 @@ namespace MySql.Data.MySqlClient
       {
         ulong affected = 0;
         long insertedId = 0;
-        int columns = driver.ReadResult(ref affected, ref insertedId);
+        int columns = Guard(() => driver.ReadResult(ref affected, ref insertedId));
         if (columns > 0)
         {
           fields = driver.GetColumns(columns);
@@ -67,7 +67,7 @@ namespace MySql.Data.MySqlClient
     {
       if (!rowsLeft)
         return false;
-      if (!driver.FetchDataRow(StatementId, fields.Length))
+      if (!Guard(() => driver.FetchDataRow(StatementId, fields.Length)))
       {
         rowsLeft = false;
         moreResults = driver.HasMoreResults;
@@ -76,6 +76,20 @@ namespace MySql.Data.MySqlClient
       for (int i = 0; i < fields.Length; i++)
         values[i] = driver.ReadColumnValue(i, fields[i], fields[i].GetValueObject());
       return true;
+    }
+
+    // an error packet ends the command's results
+    private T Guard<T>(Func<T> read)
+    {
+      try
+      {
+        return read();
+      }
+      catch (MySqlException)
+      {
+        moreResults = rowsLeft = false;
+        throw;
+      }
     }
 
     public override void Close()

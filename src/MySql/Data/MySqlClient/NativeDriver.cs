@@ -25,6 +25,7 @@ namespace MySql.Data.MySqlClient
     private MySqlPacket packet;
 
     private ClientFlags flags;
+    private ClientFlags serverCaps;
     private Driver owner;
     private int threadId;
 
@@ -157,13 +158,10 @@ namespace MySql.Data.MySqlClient
 
       threadId = (int)invoker.ConnectionId;
       serverStatus = (ServerStatusFlags)invoker.ServerStatusFlags;
+      serverCaps = invoker.ServerCapabilities;
 
       if (!string.IsNullOrEmpty(invoker.AuthenticationPlugin))
         owner.PluginAuthenticationName = invoker.AuthenticationPlugin;
-
-      // if we are using compression, then switch the stream to compressed mode
-      if ((owner.Settings.UseCompression && (invoker.ServerCapabilities & ClientFlags.COMPRESS) != 0))
-        stream.EnableCompression(version);
     }
 
     private void SetConnectionFlags(ClientFlags newFlags) => flags |= newFlags;
@@ -195,7 +193,7 @@ namespace MySql.Data.MySqlClient
         SetConnectionFlags(ClientFlags.CONNECT_WITH_DB);
 
       // if we are using compression, then we set that
-      if ((owner.Settings.UseCompression && (serverStatus & ServerStatusFlags.SupportsCompress) != 0))
+      if ((owner.Settings.UseCompression && (serverCaps & ClientFlags.COMPRESS) != 0))
         connectionFlags |= ClientFlags.COMPRESS;
 
       // if we have been given an initial catalog, check to see if the server is capable
@@ -221,6 +219,18 @@ namespace MySql.Data.MySqlClient
       // allow our plugin to change our default connection flags
       connectionFlags = plugin.AdjustFlags(connectionFlags);
 
+      // TLS starts after a short request: the auth packet's fixed part (flags, packet size, character set)
+      if (Settings.SslMode != MySqlSslMode.None && (serverCaps & ClientFlags.SSL) != 0)
+      {
+        connectionFlags = plugin.AdjustFlags(connectionFlags | ClientFlags.SSL);
+        MySqlPacket sslRequest = plugin.CreateAuthPacket(authMethod);
+        sslRequest.Truncate(32);
+        SendPacket(sslRequest);
+        stream = new Ssl(Settings).StartSSL(ref baseStream, Encoding, Settings.ConnectionString);
+      }
+      else if (Settings.SslMode > MySqlSslMode.Preferred)
+        throw new MySqlException(Resources.NoServerSSLSupport);
+
       MySqlPacket authPacket = plugin.CreateAuthPacket(authMethod);
       SendPacket(authPacket);
 
@@ -242,12 +252,11 @@ namespace MySql.Data.MySqlClient
           throw new MySqlException(Resources.UnknownAuthResponse);
       }
 
-      // Compression starts only after the first auth reply, so that exchange stays uncompressed
-      // and whatever Continue sends goes compressed.
-      if ((serverStatus & ServerStatusFlags.SupportsCompress) != 0 && (owner.Settings.UseCompression))
-        stream.EnableCompression(version);
-
       plugin.Continue();
+
+      // compression starts once authentication is over
+      if ((serverCaps & ClientFlags.COMPRESS) != 0 && (owner.Settings.UseCompression))
+        stream.EnableCompression(version);
     }
 
     public void Reset()

@@ -15,6 +15,7 @@ namespace MySql.Data.MySqlClient.Properties
     public const string ParameterNotFound = "Parameter '{0}' not found in the collection.";
     public const string NoNestedTransactions = "Nested transactions are not supported.";
     public const string TransactionNotActive = "The transaction is already committed or rolled back.";
+    public const string NoServerSSLSupport = "The server does not support TLS, which the connection's SslMode requires.";
     public const string SharedMemoryWindowsOnly = "Shared memory connections are only supported on Windows.";
   }
 }
