@@ -22,6 +22,9 @@ namespace MySql.Data.MySqlClient
     void GetColumnsData(MySqlField[] columns);
     bool FetchDataRow(int statementId, int columns);
     IMySqlValue ReadColumnValue(int index, MySqlField field, IMySqlValue valObject);
+    int PrepareStatement(string sql, ref MySqlField[] parameters);
+    void ExecuteStatement(MySqlPacket packetToExecute);
+    void CloseStatement(int statementId);
     void SetDatabase(string dbName);
     bool Ping();
     void Close(bool isOpen);
@@ -99,6 +102,12 @@ namespace MySql.Data.MySqlClient
     public bool FetchDataRow(int statementId, int columns) => handler.FetchDataRow(statementId, columns);
 
     public IMySqlValue ReadColumnValue(int index, MySqlField field, IMySqlValue value) => handler.ReadColumnValue(index, field, value);
+
+    public int PrepareStatement(string sql, ref MySqlField[] parameters) => handler.PrepareStatement(sql, ref parameters);
+
+    public void ExecuteStatement(MySqlPacket packet) => handler.ExecuteStatement(packet);
+
+    public void CloseStatement(int statementId) => handler.CloseStatement(statementId);
 
     public void SetDatabase(string database) => handler.SetDatabase(database);
 

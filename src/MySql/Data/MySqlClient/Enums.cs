@@ -10,7 +10,7 @@ namespace MySql.Data.MySqlClient
     Float = 4,
     Int64 = 8,
     VarString = 253,
-    LongText = 751
+    LongText = 251
   }
 
   public enum MySqlConnectionProtocol

@@ -6,6 +6,7 @@ namespace MySql.Data.MySqlClient
 {
   public sealed class MySqlCommand : DbCommand
   {
+    private PreparableStatement preparedStatement;
     public MySqlCommand() { }
 
     public MySqlCommand(string commandText, MySqlConnection connection)
@@ -42,7 +43,23 @@ namespace MySql.Data.MySqlClient
 
     public override void Cancel() => throw new NotSupportedException();
 
-    public override void Prepare() { }
+    // the command runs as a server-side prepared statement from now on
+    public override void Prepare()
+    {
+      if (Connection == null)
+        throw new InvalidOperationException(Resources.ConnectionNotOpen);
+      Connection.CheckOpen();
+      preparedStatement?.CloseStatement();
+      preparedStatement = new PreparableStatement(this, CommandText);
+      preparedStatement.Prepare();
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+      if (disposing && preparedStatement != null && Connection?.State == ConnectionState.Open)
+        preparedStatement.CloseStatement();
+      base.Dispose(disposing);
+    }
 
     protected override DbParameter CreateDbParameter() => new MySqlParameter();
 
@@ -52,11 +69,20 @@ namespace MySql.Data.MySqlClient
 
     protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
     {
+      MySqlDataReader reader = null;
+      if (Connection?.commandInterceptor?.ExecuteReader(CommandText, behavior, ref reader) == false)
+        return reader;
+      return Run();
+    }
+
+    private MySqlDataReader Run()
+    {
       if (Connection == null)
         throw new InvalidOperationException(Resources.ConnectionNotOpen);
       Connection.CheckOpen();
       LastInsertedId = -1;
-      var statement = new Statement(this, CommandText);
+      Statement statement = preparedStatement ??
+        (CommandType == CommandType.StoredProcedure ? new StoredProcedure(this, CommandText) : new Statement(this, CommandText));
       statement.Execute();
       var reader = new MySqlDataReader(this, statement);
       reader.NextResult();
@@ -65,7 +91,10 @@ namespace MySql.Data.MySqlClient
 
     public override int ExecuteNonQuery()
     {
-      using (MySqlDataReader reader = ExecuteReader())
+      int rows = 0;
+      if (Connection?.commandInterceptor?.ExecuteNonQuery(CommandText, ref rows) == false)
+        return rows;
+      using (MySqlDataReader reader = Run())
       {
         reader.Close();
         return reader.RecordsAffected;
@@ -74,7 +103,10 @@ namespace MySql.Data.MySqlClient
 
     public override object ExecuteScalar()
     {
-      using (MySqlDataReader reader = ExecuteReader())
+      object value = null;
+      if (Connection?.commandInterceptor?.ExecuteScalar(CommandText, ref value) == false)
+        return value;
+      using (MySqlDataReader reader = Run())
         return reader.Read() ? reader.GetValue(0) : null;
     }
   }

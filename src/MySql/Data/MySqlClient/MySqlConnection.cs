@@ -8,6 +8,8 @@ namespace MySql.Data.MySqlClient
   public sealed class MySqlConnection : DbConnection
   {
     internal Driver driver;
+    internal CommandInterceptor commandInterceptor;
+    private ProcedureCache procedureCache;
     private MySqlConnectionStringBuilder settings = new MySqlConnectionStringBuilder();
     private ConnectionState state;
     private string database;
@@ -20,6 +22,8 @@ namespace MySql.Data.MySqlClient
     }
 
     internal MySqlConnectionStringBuilder Settings => settings;
+
+    internal ProcedureCache ProcedureCache => procedureCache ??= new ProcedureCache((int)settings.ProcedureCacheSize);
 
     public override string ConnectionString
     {
@@ -39,6 +43,12 @@ namespace MySql.Data.MySqlClient
       SetState(ConnectionState.Connecting);
       try
       {
+        commandInterceptor = null;
+        if (!string.IsNullOrEmpty(settings.CommandInterceptors))
+        {
+          commandInterceptor = new CommandInterceptor(this);
+          commandInterceptor.LoadInterceptors(settings.CommandInterceptors);
+        }
         driver = Driver.Create(settings, this);
       }
       catch

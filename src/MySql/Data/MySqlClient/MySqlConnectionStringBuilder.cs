@@ -104,6 +104,13 @@ namespace MySql.Data.MySqlClient
     [MySqlConnectionStringProperty("use affected rows", "useaffectedrows")]
     public bool UseAffectedRows { get => Get("use affected rows", false); set => this["use affected rows"] = value; }
 
+    [MySqlConnectionStringProperty("procedure cache size", "procedurecachesize", "procedure cache", "procedurecache")]
+    public uint ProcedureCacheSize { get => Get("procedure cache size", 25u); set => this["procedure cache size"] = value; }
+
+    // type names, separated by ';'
+    [MySqlConnectionStringProperty("commandinterceptors", "command interceptors")]
+    public string CommandInterceptors { get => Get<string>("commandinterceptors", null); set => this["commandinterceptors"] = value; }
+
     [MySqlConnectionStringProperty("ssl mode", "sslmode", "ssl-mode")]
     public MySqlSslMode SslMode { get => Get("ssl mode", MySqlSslMode.None); set => this["ssl mode"] = value; }
 

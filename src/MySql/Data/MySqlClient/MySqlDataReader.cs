@@ -98,6 +98,7 @@ namespace MySql.Data.MySqlClient
         return;
       while (NextResult()) { }
       isClosed = true;
+      statement.Close();
     }
 
     public override int FieldCount => fields?.Length ?? 0;

@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.Text;
 
@@ -36,6 +37,13 @@ namespace MySql.Data.MySqlClient
     protected Interceptor(MySqlConnection connection)
     {
       this.connection = connection;
+    }
+
+    // creates each type named in the list, separated by ';'
+    internal void LoadInterceptors(string interceptors)
+    {
+      foreach (string name in interceptors.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        AddInterceptor(Activator.CreateInstance(Type.GetType(ResolveType(name), true)));
     }
 
     protected abstract void AddInterceptor(object o);

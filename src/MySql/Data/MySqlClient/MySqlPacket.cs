@@ -9,16 +9,17 @@ namespace MySql.Data.MySqlClient
   /// </summary>
   internal class MySqlPacket
   {
-    private readonly MemoryStream buffer;
+    private readonly MemoryStream buffer = new MemoryStream();
 
-    public MySqlPacket(Encoding encoding) : this(encoding, new MemoryStream()) { }
-
-    public MySqlPacket(Encoding encoding, byte[] payload) : this(encoding, new MemoryStream(payload, 0, payload.Length, true, true)) { }
-
-    private MySqlPacket(Encoding encoding, MemoryStream stream)
+    public MySqlPacket(Encoding encoding)
     {
       Encoding = encoding;
-      buffer = stream;
+    }
+
+    public MySqlPacket(Encoding encoding, byte[] payload) : this(encoding)
+    {
+      Write(payload);
+      Position = 0;
     }
 
     public Encoding Encoding { get; }

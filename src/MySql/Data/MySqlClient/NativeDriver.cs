@@ -493,6 +493,7 @@ namespace MySql.Data.MySqlClient
     public void ExecuteStatement(MySqlPacket packetToExecute)
     {
       ClearFetchedRow();
+      stream.SequenceByte = 0;
       SendPacket(packetToExecute);
     }
 
@@ -514,6 +515,7 @@ namespace MySql.Data.MySqlClient
       MySqlPacket q = new MySqlPacket(owner.Encoding);
       q.WriteByte(0x16);
       q.WriteStringNoNull(sql);
+      stream.SequenceByte = 0;
       SendPacket(q);
 
       // Reply layout: status byte, 4-byte id, 2-byte column count, 2-byte parameter count, filler,
@@ -568,6 +570,7 @@ namespace MySql.Data.MySqlClient
       packet.WriteByte(25);
       packet.WriteInt32(statementId);
       // No reply is read after this command.
+      stream.SequenceByte = 0;
       stream.SendPacket(packet);
     }
 

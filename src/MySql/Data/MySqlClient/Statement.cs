@@ -39,6 +39,9 @@ namespace MySql.Data.MySqlClient
     // a text command is sent whole, so nothing is left to run
     public virtual bool ExecuteNext() => false;
 
+    // runs when the command's reader closes
+    public virtual void Close() { }
+
     /// <summary>
     /// Splits SQL into text and the parameter names (@name, ?name, or a lone ?) found outside quotes and
     /// comments: text at even indexes, names at odd ones.
