@@ -34,5 +34,6 @@ CREATE USER IF NOT EXISTS 'x509'@'%' IDENTIFIED VIA mysql_native_password USING 
 CREATE USER IF NOT EXISTS 'x509'@'localhost' IDENTIFIED VIA mysql_native_password USING PASSWORD('x509') REQUIRE X509;
 CREATE DATABASE IF NOT EXISTS test;
 SQL
+(exec 3<>/dev/tcp/127.0.0.1/11211) 2>/dev/null || memcached -u root -l 127.0.0.1 -p 11211 -d
 # a named pipe on Linux is the Unix socket /tmp/CoreFxPipe_<name>
 ln -sf /tmp/mysql.sock /tmp/CoreFxPipe_mysqlpipe

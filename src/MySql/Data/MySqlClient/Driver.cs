@@ -36,17 +36,19 @@ namespace MySql.Data.MySqlClient
   internal class Driver
   {
     private readonly IDriver handler;
-    private readonly MySqlConnection connection;
     internal long lastInsertId;
 
     private Driver(MySqlConnectionStringBuilder settings, MySqlConnection connection)
     {
       Settings = settings;
-      this.connection = connection;
+      Connection = connection;
       handler = new NativeDriver(this);
     }
 
     public MySqlConnectionStringBuilder Settings { get; }
+
+    // the connection using this driver; another one may take it over inside a transaction scope
+    public MySqlConnection Connection { get; set; }
 
     public Encoding Encoding => Encoding.UTF8;
 
@@ -78,7 +80,7 @@ namespace MySql.Data.MySqlClient
       return driver;
     }
 
-    public void SetConnectionState(ConnectionState state) => connection.SetState(state);
+    public void SetConnectionState(ConnectionState state) => Connection.SetState(state);
 
     // COM_RESET_CONNECTION
     public MySqlPacket CreateAuthResetPacket()
@@ -89,6 +91,18 @@ namespace MySql.Data.MySqlClient
     }
 
     public void SendQuery(MySqlPacket packet) => handler.SendQuery(packet);
+
+    // runs a statement that returns no rows
+    public void Execute(string sql)
+    {
+      var packet = new MySqlPacket(Encoding);
+      packet.WriteByte(0x03);
+      packet.WriteStringNoNull(sql);
+      SendQuery(packet);
+      ulong affected = 0;
+      long insertedId = 0;
+      ReadResult(ref affected, ref insertedId);
+    }
 
     public int ReadResult(ref ulong affectedRows, ref long insertedId) => handler.ReadResult(ref affectedRows, ref insertedId);
 

@@ -1,7 +1,11 @@
 using System;
 using System.Data;
 using System.Data.Common;
+using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
+using System.Transactions;
+using IsolationLevel = System.Data.IsolationLevel;
 
 namespace MySql.Data.MySqlClient
 {
@@ -13,6 +17,7 @@ namespace MySql.Data.MySqlClient
     private MySqlConnectionStringBuilder settings = new MySqlConnectionStringBuilder();
     private ConnectionState state;
     private string database;
+    private static int nextServer;
 
     public MySqlConnection() { }
 
@@ -41,6 +46,7 @@ namespace MySql.Data.MySqlClient
       if (state == ConnectionState.Open)
         throw new InvalidOperationException("The connection is already open.");
       SetState(ConnectionState.Connecting);
+      Transaction current = settings.AutoEnlist ? Transaction.Current : null;
       try
       {
         commandInterceptor = null;
@@ -49,20 +55,49 @@ namespace MySql.Data.MySqlClient
           commandInterceptor = new CommandInterceptor(this);
           commandInterceptor.LoadInterceptors(settings.CommandInterceptors);
         }
-        driver = Driver.Create(settings, this);
+        // inside a transaction scope, a connection with the same settings takes over the scope's driver
+        Driver shared = current == null ? null : DriverTransactionManager.GetDriverInTransaction(current);
+        if (shared != null && shared.Settings.ConnectionString == settings.ConnectionString)
+        {
+          driver = shared;
+          driver.Connection = this;
+        }
+        else
+          driver = CreateDriver();
+        database = settings.InitialCatalog;
+        SetState(ConnectionState.Open);
+        if (current != null)
+          EnlistTransaction(current);
       }
       catch
       {
-        SetState(ConnectionState.Closed);
+        Close();
         throw;
       }
-      database = settings.InitialCatalog;
-      SetState(ConnectionState.Open);
     }
 
+    // a server named as a replication group opens the group's servers in turn, skipping those that fail
+    private Driver CreateDriver()
+    {
+      var group = MySqlConfiguration.Settings?.Replication.ServerGroups.FirstOrDefault(g => g.Name == settings.Server);
+      if (group == null)
+        return Driver.Create(settings, this);
+      var servers = group.Servers.ToList();
+      for (int i = 1; ; i++)
+      {
+        var server = servers[(Interlocked.Increment(ref nextServer) & int.MaxValue) % servers.Count];
+        try
+        {
+          return Driver.Create(new MySqlConnectionStringBuilder(settings.ConnectionString + ";" + server.ConnectionString), this);
+        }
+        catch (MySqlException) when (i < servers.Count) { }
+      }
+    }
+
+    // the driver stays open while a transaction scope holds it
     public override void Close()
     {
-      if (driver != null && state == ConnectionState.Open)
+      if (driver != null && driver.CurrentTransaction == null)
         driver.Close();
       driver = null;
       SetState(ConnectionState.Closed);
@@ -75,6 +110,17 @@ namespace MySql.Data.MySqlClient
       database = databaseName;
     }
 
+    public override void EnlistTransaction(Transaction transaction)
+    {
+      CheckOpen();
+      if (transaction == null || driver.CurrentTransaction == transaction)
+        return;
+      if (!transaction.EnlistPromotableSinglePhase(new MySqlPromotableTransaction(driver, transaction)))
+        throw new NotSupportedException(Resources.DistributedTxnNotSupported);
+      driver.CurrentTransaction = transaction;
+      DriverTransactionManager.SetDriverInTransaction(driver);
+    }
+
     // true while the server answers
     public bool Ping() => state == ConnectionState.Open && driver.Ping();
 
@@ -84,8 +130,8 @@ namespace MySql.Data.MySqlClient
     {
       CheckOpen();
       if (isolationLevel != IsolationLevel.Unspecified)
-        Execute("SET TRANSACTION ISOLATION LEVEL " + Regex.Replace(isolationLevel.ToString(), "(?<=[a-z])(?=[A-Z])", " ").ToUpperInvariant());
-      Execute("BEGIN");
+        driver.Execute(IsolationLevelSql(isolationLevel.ToString()));
+      driver.Execute("BEGIN");
       return new MySqlTransaction(this, isolationLevel);
     }
 
@@ -93,7 +139,8 @@ namespace MySql.Data.MySqlClient
 
     protected override DbCommand CreateDbCommand() => CreateCommand();
 
-    internal void Execute(string sql) => new MySqlCommand(sql, this).ExecuteNonQuery();
+    internal static string IsolationLevelSql(string level) =>
+      "SET TRANSACTION ISOLATION LEVEL " + Regex.Replace(level, "(?<=[a-z])(?=[A-Z])", " ").ToUpperInvariant();
 
     internal void CheckOpen()
     {

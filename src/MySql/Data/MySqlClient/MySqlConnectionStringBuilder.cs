@@ -104,6 +104,9 @@ namespace MySql.Data.MySqlClient
     [MySqlConnectionStringProperty("use affected rows", "useaffectedrows")]
     public bool UseAffectedRows { get => Get("use affected rows", false); set => this["use affected rows"] = value; }
 
+    [MySqlConnectionStringProperty("auto enlist", "autoenlist")]
+    public bool AutoEnlist { get => Get("auto enlist", true); set => this["auto enlist"] = value; }
+
     [MySqlConnectionStringProperty("procedure cache size", "procedurecachesize", "procedure cache", "procedurecache")]
     public uint ProcedureCacheSize { get => Get("procedure cache size", 25u); set => this["procedure cache size"] = value; }
 

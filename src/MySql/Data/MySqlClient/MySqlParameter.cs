@@ -1,10 +1,12 @@
 using System;
+using System.ComponentModel;
 using System.Data;
 using System.Data.Common;
 using MySql.Data.Types;
 
 namespace MySql.Data.MySqlClient
 {
+  [TypeConverter(typeof(MySqlParameterConverter))]
   public sealed class MySqlParameter : DbParameter
   {
     private MySqlDbType? mySqlDbType;
@@ -15,6 +17,17 @@ namespace MySql.Data.MySqlClient
     {
       ParameterName = parameterName;
       Value = value;
+    }
+
+    public MySqlParameter(string parameterName, MySqlDbType dbType, int size, ParameterDirection direction, bool isNullable,
+      string sourceColumn, DataRowVersion sourceVersion, object value) : this(parameterName, value)
+    {
+      MySqlDbType = dbType;
+      Size = size;
+      Direction = direction;
+      IsNullable = isNullable;
+      SourceColumn = sourceColumn;
+      SourceVersion = sourceVersion;
     }
 
     public override string ParameterName { get; set; }

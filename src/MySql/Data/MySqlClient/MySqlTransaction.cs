@@ -28,7 +28,7 @@ namespace MySql.Data.MySqlClient
     {
       if (!open)
         throw new InvalidOperationException(Resources.TransactionNotActive);
-      connection.Execute(sql);
+      connection.driver.Execute(sql);
       open = false;
     }
 

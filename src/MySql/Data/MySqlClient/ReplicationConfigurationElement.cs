@@ -19,7 +19,7 @@ namespace MySql.Data.MySqlClient
       // Each group inside it is written as a Group element.
       get
       {
-        return null;
+        return (GenericConfigurationElementCollection<ReplicationServerGroupConfigurationElement>)this["ServerGroups"];
       }
     }
   }

@@ -17,6 +17,7 @@ namespace MySql.Data.MySqlClient.Properties
     public const string TransactionNotActive = "The transaction is already committed or rolled back.";
     public const string NoServerSSLSupport = "The server does not support TLS, which the connection's SslMode requires.";
     public const string ProcAndFuncNotFound = "Procedure or function '{0}' cannot be found in database '{1}'.";
+    public const string DistributedTxnNotSupported = "Distributed transactions are not supported.";
     public const string SharedMemoryWindowsOnly = "Shared memory connections are only supported on Windows.";
   }
 }

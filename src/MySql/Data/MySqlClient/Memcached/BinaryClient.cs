@@ -15,6 +15,17 @@ namespace MySql.Data.MySqlClient.Memcached
   {
     private readonly Encoding utf8;
 
+    public BinaryClient(string server, uint port) : base(server, port)
+    {
+      utf8 = Encoding.UTF8;
+    }
+
+    // the total body length, bytes 8 to 11 of the reply's header
+    private static int ExtractTotalBodyLen(byte[] header)
+    {
+      return header[8] << 24 | header[9] << 16 | header[10] << 8 | header[11];
+    }
+
     public override void Add(string key, object data, TimeSpan expiration)
     {
       SendCommand(0x80, 0x02, key, data, expiration, true);
