@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Starts the servers the tests use, on 127.0.0.1 only; running it again leaves running servers alone.
 set -e
+here=$(cd "$(dirname "$0")" && pwd)
 data=/tmp/mysqldata
 certs=/tmp/mysqlcerts
 
@@ -35,5 +36,11 @@ CREATE USER IF NOT EXISTS 'x509'@'localhost' IDENTIFIED VIA mysql_native_passwor
 CREATE DATABASE IF NOT EXISTS test;
 SQL
 (exec 3<>/dev/tcp/127.0.0.1/11211) 2>/dev/null || memcached -u root -l 127.0.0.1 -p 11211 -d
+# the X protocol stand-in, on 33060
+if ! (exec 3<>/dev/tcp/127.0.0.1/33060) 2>/dev/null; then
+  dotnet build "$here/../stubs/XServer" -c Release -o /tmp/xserver -v q >/dev/null
+  (dotnet /tmp/xserver/XServer.dll >/tmp/xserver.log 2>&1 &)
+  for i in $(seq 60); do (exec 3<>/dev/tcp/127.0.0.1/33060) 2>/dev/null && break; sleep 0.5; done
+fi
 # a named pipe on Linux is the Unix socket /tmp/CoreFxPipe_<name>
 ln -sf /tmp/mysql.sock /tmp/CoreFxPipe_mysqlpipe

@@ -30,7 +30,7 @@ namespace MySqlX.XDevAPI
     /// Gets the client used for this session.
     /// </summary>
     /// <value>The client.</value>
-    protected readonly Client _client;
+    protected Client _client;
 
     /// <summary>
     /// Allows tracking of resource usage.
@@ -47,6 +47,8 @@ namespace MySqlX.XDevAPI
     internal InternalSession InternalSession => _internalSession;
 
     internal XInternalSession XSession => (XInternalSession)_internalSession;
+
+    internal XInternalSession InternalConnection => _internalSession as XInternalSession;
 
     internal DateTime IdleSince
     {
@@ -121,6 +123,7 @@ namespace MySqlX.XDevAPI
       Settings = new MySqlXConnectionStringBuilder(connectionString);
 
       _client = client as Client;
+      Open();
     }
 
     /// <summary>
@@ -132,6 +135,15 @@ namespace MySqlX.XDevAPI
       Settings = new MySqlXConnectionStringBuilder(connectionString);
 
       _client = client as Client;
+      Open();
+    }
+
+    // the schema named at login is current and the default
+    private void Open()
+    {
+      _internalSession = InternalSession.GetSession(Settings);
+      if (Settings.InitialCatalog.Length > 0)
+        DefaultSchema = Schema = new Schema(this, Settings.InitialCatalog, true);
     }
 
     /// <summary>

@@ -47,10 +47,10 @@ namespace MySql.Data.MySqlClient
       int length;
       do
       {
-        byte[] header = ReadFully(4);
+        byte[] header = ReadFully(stream, 4);
         length = header[0] | header[1] << 8 | header[2] << 16;
         SequenceByte = (byte)(header[3] + 1);
-        payload.Write(ReadFully(length), 0, length);
+        payload.Write(ReadFully(stream, length), 0, length);
       } while (length == MaxPayload);
 
       var packet = new MySqlPacket(encoding, payload.ToArray());
@@ -92,7 +92,7 @@ namespace MySql.Data.MySqlClient
       }
     }
 
-    private byte[] ReadFully(int count)
+    internal static byte[] ReadFully(Stream stream, int count)
     {
       byte[] bytes = new byte[count];
       try

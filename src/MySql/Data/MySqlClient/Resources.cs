@@ -16,8 +16,17 @@ namespace MySql.Data.MySqlClient.Properties
     public const string NoNestedTransactions = "Nested transactions are not supported.";
     public const string TransactionNotActive = "The transaction is already committed or rolled back.";
     public const string NoServerSSLSupport = "The server does not support TLS, which the connection's SslMode requires.";
+    public const string DataTypeConvertionNotSupported = "The value cannot be converted to the type asked for.";
     public const string ProcAndFuncNotFound = "Procedure or function '{0}' cannot be found in database '{1}'.";
     public const string DistributedTxnNotSupported = "Distributed transactions are not supported.";
     public const string SharedMemoryWindowsOnly = "Shared memory connections are only supported on Windows.";
+  }
+
+  internal static class ResourcesX
+  {
+    public const string CannotNestTransactions = "A transaction is already active on this session.";
+    public const string NoActiveTransaction = "No transaction is active on this session.";
+    public const string IndexParameterOutOfRange = "The index is out of range.";
+    public const string ReferenceByNameFailed = "No column named '{0}'.";
   }
 }

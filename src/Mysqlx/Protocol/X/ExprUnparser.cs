@@ -95,7 +95,7 @@ namespace MySqlX.Protocol.X
     {
       switch (e.Type)
       {
-        case Expr.Types.Type.IDENT:
+        case Expr.Types.Type.Ident:
           {
             var id = e.Identifier;
             var sb = new StringBuilder();
@@ -110,13 +110,13 @@ namespace MySqlX.Protocol.X
               sb.Append('.');
               foreach (var item in id.DocumentPath)
               {
-                if (item.Type == DocumentPathItem.Types.Type.ARRAY_INDEX)
+                if (item.Type == DocumentPathItem.Types.Type.ArrayIndex)
                   sb.Append($"[{item.Index}]");
-                else if (item.Type == DocumentPathItem.Types.Type.ARRAY_INDEX_ASTERISK)
+                else if (item.Type == DocumentPathItem.Types.Type.ArrayIndexAsterisk)
                   sb.Append("[*]");
-                else if (item.Type == DocumentPathItem.Types.Type.MEMBER && item.Value != "**")
+                else if (item.Type == DocumentPathItem.Types.Type.Member && item.Value != "**")
                   sb.Append($"`{item.Value}`");
-                else if (item.Type == DocumentPathItem.Types.Type.MEMBER)
+                else if (item.Type == DocumentPathItem.Types.Type.Member)
                   sb.Append(item.Value);
                 else sb.Append(item.Value);
                 sb.Append('.');
@@ -128,20 +128,20 @@ namespace MySqlX.Protocol.X
             }
             return sb.ToString();
           }
-        case Expr.Types.Type.LITERAL:
+        case Expr.Types.Type.Literal:
           {
             var lit = e.Literal;
             var val = String.Empty;
             switch (lit.Type)
             {
-              case Scalar.Types.Type.V_BOOL:
+              case Scalar.Types.Type.VBool:
                 val = lit.VBool ? "TRUE" : "FALSE";
                 break;
-              case Scalar.Types.Type.V_NULL: val = "NULL"; break;
+              case Scalar.Types.Type.VNull: val = "NULL"; break;
               // Octets are decoded as UTF-8 and wrapped in double quotes. EscapeLiteral is not
               // applied here.
-              case Scalar.Types.Type.V_OCTETS: val = $"\"{UTF8Encoding.UTF8.GetString(lit.VOctets.Value.ToByteArray())}\""; break;
-              case Scalar.Types.Type.V_DOUBLE:
+              case Scalar.Types.Type.VOctets: val = $"\"{UTF8Encoding.UTF8.GetString(lit.VOctets.Value.ToByteArray())}\""; break;
+              case Scalar.Types.Type.VDouble:
                 {
                   var d = lit.VDouble.ToString(CultureInfo.InvariantCulture);
                   // InvariantCulture above keeps '.' as the separator in any locale. Whole values
@@ -153,14 +153,14 @@ namespace MySqlX.Protocol.X
                     val = $"CAST({d} as DOUBLE)";
                   break;
                 }
-              case Scalar.Types.Type.V_SINT:
+              case Scalar.Types.Type.VSint:
                 // The CAST keeps the signedness of the integer, as in CAST(-5 as SIGNED).
                 val = $"CAST({lit.VSignedInt} as SIGNED)";
                 break;
-              case Scalar.Types.Type.V_UINT:
+              case Scalar.Types.Type.VUint:
                 val = $"CAST({lit.VUnsignedInt} as UNSIGNED)";
                 break;
-              case Scalar.Types.Type.V_STRING:
+              case Scalar.Types.Type.VString:
                 val = $"'{EscapeLiteral(lit.VString.Value.ToStringUtf8())}'";
                 // A collation of 0 adds no clause. Any other value is appended as its numeric id.
                 if (lit.VString.Collation != 0)
@@ -171,7 +171,7 @@ namespace MySqlX.Protocol.X
             }
             return val;
           }
-        case Expr.Types.Type.FUNC_CALL:
+        case Expr.Types.Type.FuncCall:
           var sb2 = new StringBuilder();
           var fcall = e.FunctionCall;
           if (fcall.Name.SchemaName != null)
@@ -181,7 +181,7 @@ namespace MySqlX.Protocol.X
           sb2.Append(String.Join(",", fcall.Param.Select(p => ExprToString(p))));
           sb2.Append(')');
           return sb2.ToString();
-        case Expr.Types.Type.OPERATOR:
+        case Expr.Types.Type.Operator:
 
           {
             var op = e.Operator;
@@ -207,22 +207,22 @@ namespace MySqlX.Protocol.X
             else
               throw new NotSupportedException($"Unknown operator call: {op.Name}");
           }
-        case Expr.Types.Type.ARRAY:
+        case Expr.Types.Type.Array:
           {
             var items = e.Array;
             // ARRAY ( expr[, expr] ...)
             return $"[{String.Join(",", items.Value.Select(i => ExprToString(i)))}]";
           }
-        case Expr.Types.Type.VARIABLE:
+        case Expr.Types.Type.Variable:
           {
             var val = e.Variable;
             return $"&{val}";
           }
-        case Expr.Types.Type.PLACEHOLDER:
+        case Expr.Types.Type.Placeholder:
           {
             return $":{e.Position}";
           }
-        case Expr.Types.Type.OBJECT:
+        case Expr.Types.Type.Object:
           var objs = e.Object;
           // The doubled braces emit literal braces, giving {"a":1}.
           return $"{{{String.Join(",", objs.Fld.Select(f => $"{QuoteJsonKey(f.Key)}:{ExprToString(f.Value)}"))}}}";

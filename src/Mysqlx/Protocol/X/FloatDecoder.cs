@@ -15,6 +15,7 @@ namespace MySqlX.Protocol.X
     {
       // The column is reported as Double whatever isFloat holds.
       this.Metadata.Type = ColumnType.Double;
+      ClrValueDecoder = isFloat ? ParseFloat : ParseDouble;
     }
 
     private object ParseFloat(byte[] value)

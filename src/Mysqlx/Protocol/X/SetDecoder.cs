@@ -10,15 +10,23 @@ namespace MySqlX.Protocol.X
     private Encoding strEncoding = Encoding.UTF8;
 
     /// <summary>
-    /// Gives null for every input, including an empty array.
+    /// The members joined by commas: each is a length-prefixed string, and a single byte 1 is the empty set.
     /// </summary>
     private object ParseSet(byte[] a)
     {
-      return null;
+      if (a.Length == 1 && a[0] == 1)
+        return string.Empty;
+      var input = new CodedInputStream(a);
+      var values = new System.Collections.Generic.List<string>();
+      while (!input.IsAtEnd)
+        values.Add(strEncoding.GetString(input.ReadBytes().ToByteArray()));
+      return string.Join(",", values);
     }
 
     public override void SetMetadata()
     {
+      Metadata.Type = MySql.Data.MySqlClient.X.XDevAPI.Common.ColumnType.Set;
+      ClrValueDecoder = ParseSet;
     }
   }
 }

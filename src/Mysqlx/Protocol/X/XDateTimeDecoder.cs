@@ -9,18 +9,24 @@ namespace MySqlX.Protocol.X
   {
     private ColumnType GetColumnType()
     {
-      return new ColumnType();
+      return ColumnType.Datetime;
     }
 
     /// <summary>
-    /// Gives null for any bytes; the array is never read.
+    /// Year, month and day, then hours, minutes, seconds and microseconds where given, each a varint.
     /// </summary>
     public object ValueDecoder(byte[] bytes)
     {
-      return null;
+      var input = new CodedInputStream(bytes);
+      int[] parts = new int[7];
+      for (int i = 0; i < parts.Length && !input.IsAtEnd; i++)
+        parts[i] = (int)input.ReadUInt64();
+      return new System.DateTime(parts[0], parts[1], parts[2], parts[3], parts[4], parts[5]).AddTicks(parts[6] * 10L);
     }
     public override void SetMetadata()
     {
+      Metadata.Type = GetColumnType();
+      ClrValueDecoder = ValueDecoder;
     }
   }
 }

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using MySql.Data.MySqlClient;
+using MySql.Data.MySqlClient.X.XDevAPI.Common;
 using MySqlX.Data;
 using MySqlX.Protocol;
 using MySqlX.XDevAPI.Common;
@@ -29,7 +31,9 @@ namespace MySqlX.XDevAPI.Relational
 
     public int IndexOf(string name)
     {
-      throw new NotSupportedException();
+      int index = ColumnNames.IndexOf(name);
+      if (index < 0) throw new MySqlException(string.Format(ResourcesX.ReferenceByNameFailed, name));
+      return index;
     }
 
     #region Protected methods

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using MySql.Data.MySqlClient;
 using MySqlX.Data;
 using MySqlX.XDevAPI.Common;
 
@@ -6,7 +7,7 @@ namespace MySqlX.XDevAPI.Relational
 {
   public class Row
   {
-    private object[] Values;
+    internal object[] Values;
     private Dictionary<string, int> NameMap;
 
     internal Row(Dictionary<string, int> nameMap, object[] values)

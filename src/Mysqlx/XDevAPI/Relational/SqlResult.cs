@@ -7,11 +7,11 @@ namespace MySqlX.XDevAPI.Relational
   /// </summary>
   public class SqlResult : InternalRowResult
   {
-    public bool HasData => true;
+    public bool HasData => _driver.Metadata.Length > 0;
 
     public bool NextResult()
     {
-      return true;
+      return NextResultSet();
     }
   }
 }

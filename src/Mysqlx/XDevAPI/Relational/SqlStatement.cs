@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using MySql.Data.MySqlClient;
 using MySqlX.Data;
 using MySqlX.XDevAPI.Common;
 
@@ -7,6 +8,14 @@ namespace MySqlX.XDevAPI.Relational
   public class SqlStatement : BaseStatement<SqlResult>
   {
     protected internal List<object> parameters = new List<object>();
+
+    internal SqlStatement(Session session, string sql) : base(session)
+    {
+      SQL = sql;
+    }
+
+    // values bound by name, sent after those given to Bind
+    internal MySqlParameterCollection Parameters { get; } = new MySqlParameterCollection();
 
     public string SQL { get; private set; }
 
