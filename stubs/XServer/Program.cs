@@ -62,9 +62,10 @@ partial class XSession
           }
           Handle(type, payload);
         }
-        catch (MySqlException ex)
+        catch (Exception ex) when (ex is not IOException)
         {
-          Send(ServerMessages.Types.Type.Error, new Error { Code = (uint)ex.Number, SqlState = ex.SqlState ?? "HY000", Msg = ex.Message });
+          var error = ex as MySqlException;
+          Send(ServerMessages.Types.Type.Error, new Error { Code = (uint)(error?.Number ?? 5000), SqlState = error?.SqlState ?? "HY000", Msg = ex.Message });
         }
       }
     }
@@ -94,6 +95,11 @@ partial class XSession
         break;
       case ClientMessages.Types.Type.SqlStmtExecute:
         var statement = StmtExecute.Parser.ParseFrom(payload);
+        if (statement.Namespace == "mysqlx")
+        {
+          Admin(statement);
+          break;
+        }
         var command = new MySqlCommand(statement.Stmt.ToStringUtf8(), db);
         foreach (Any arg in statement.Args)
           command.Parameters.Add(new MySqlParameter { Value = ToValue(arg.Scalar) });
@@ -120,7 +126,7 @@ partial class XSession
   };
 
   // each result set (column metadata, rows, a done marker), the counts as notices, then the statement's end
-  private void SendResults(MySqlCommand command)
+  private void SendResults(MySqlCommand command, string[] generatedIds = null)
   {
     int sets = 0, affected;
     using (MySqlDataReader reader = command.ExecuteReader())
@@ -148,6 +154,9 @@ partial class XSession
       Notice(SessionStateChanged.Types.Parameter.RowsAffected, (ulong)affected);
     if (command.LastInsertedId > 0)
       Notice(SessionStateChanged.Types.Parameter.GeneratedInsertId, (ulong)command.LastInsertedId);
+    if (generatedIds?.Length > 0)
+      Notice(SessionStateChanged.Types.Parameter.GeneratedDocumentIds, generatedIds.Select(id =>
+        new Scalar { Type = Scalar.Types.Type.VOctets, VOctets = new Scalar.Types.Octets { Value = ByteString.CopyFromUtf8(id) } }).ToArray());
     Send(ServerMessages.Types.Type.SqlStmtExecuteOk, new StmtExecuteOk());
   }
 

@@ -38,6 +38,8 @@ namespace MySqlX.Protocol
 
     public bool HasResult { get; private set; }
 
+    public DateTime LastActive { get; private set; } = DateTime.Now;
+
     public void Send(ClientMessages.Types.Type type, IMessage message)
     {
       byte[] payload = message.ToByteArray();
@@ -49,6 +51,7 @@ namespace MySqlX.Protocol
       stream.Flush();
       RowsAffected = LastInsertId = 0;
       GeneratedIds.Clear();
+      LastActive = DateTime.Now;
     }
 
     // the type of the next message; notices are taken in passing, and an error is raised

@@ -15,6 +15,7 @@ using MySql.Data.MySqlClient;
 using MySqlX.Protocol;
 using MySqlX.Security;
 using MySqlX.XDevAPI;
+using MySqlX.XDevAPI.Common;
 using MySqlX.XDevAPI.Relational;
 
 namespace MySqlX.Sessions
@@ -52,6 +53,14 @@ namespace MySqlX.Sessions
     public abstract RowResult ExecuteRead(string sql, Action<SqlStatement> setup);
 
     public abstract void Reset();
+
+    // a document {"count": n}
+    public abstract Result GetCollectionCountResult(string schema, string collection);
+
+    // isCollection: the index is on a collection's documents
+    public abstract void CreateIndex(string schema, string collection, string indexName, object indexDefinition, bool isCollection);
+
+    public abstract void DropIndex(string schema, string collection, string indexName);
 
     public abstract void Close();
 
@@ -107,7 +116,7 @@ namespace MySqlX.Sessions
 
     // a pooled session idle longer than this (ms, 0 for ever) is dropped
     internal int IdleTimeout { get; set; }
-    internal DateTime LastActive { get; private set; } = DateTime.Now;
+    internal DateTime LastActive => Protocol.LastActive;
 
     // broadcast: no one listens to state changes here
     internal void SetState(SessionState state, bool broadcast)
@@ -123,13 +132,13 @@ namespace MySqlX.Sessions
       SessionState = SessionState.Open;
     }
 
-    private void Send(string sql, IEnumerable<object> args)
+    // namespace sql runs SQL; namespace mysqlx runs the server's commands on collections
+    private void Send(string sql, IEnumerable<object> args, string ns = "sql")
     {
-      var statement = new StmtExecute { Namespace = "sql", Stmt = ByteString.CopyFromUtf8(sql) };
+      var statement = new StmtExecute { Namespace = ns, Stmt = ByteString.CopyFromUtf8(sql) };
       foreach (object arg in args)
         statement.Args.Add(new Any { Scalar = XProtocolEncoder.EncodeScalar(arg) });
       Protocol.Send(ClientMessages.Types.Type.SqlStmtExecute, statement);
-      LastActive = DateTime.Now;
     }
 
     internal SqlResult ExecuteSql(string sql, IEnumerable<object> args)
@@ -151,6 +160,29 @@ namespace MySqlX.Sessions
       result.Load(this, true);
       return result;
     }
+
+    internal RowResult ExecuteAdmin(string command, params object[] args)
+    {
+      Send(command, args, "mysqlx");
+      var result = new RowResult();
+      result.Load(this, false);
+      return result;
+    }
+
+    public override Result GetCollectionCountResult(string schema, string collection)
+    {
+      Send($"SELECT JSON_OBJECT('count', COUNT(*)) FROM {StatementBuilder.Quote(schema)}.{StatementBuilder.Quote(collection)}", new object[0]);
+      var result = new Result();
+      result.Load(this, false);
+      return result;
+    }
+
+    // the definition's fields, as { fields: [ { field: "$.a", type: "INT" } ] }
+    public override void CreateIndex(string schema, string collection, string indexName, object indexDefinition, bool isCollection) =>
+      ExecuteAdmin("create_collection_index", schema, collection, indexName, new DbDoc(indexDefinition).ToString());
+
+    public override void DropIndex(string schema, string collection, string indexName) =>
+      ExecuteAdmin("drop_collection_index", schema, collection, indexName);
 
     public override void Reset()
     {
@@ -182,7 +214,7 @@ namespace MySqlX.Sessions
   /// </summary>
   internal static class StatementBuilder
   {
-    private static string Quote(string name) => "`" + name.Replace("`", "``") + "`";
+    internal static string Quote(string name) => "`" + name.Replace("`", "``") + "`";
 
     public static string BuildCreateSchema(string schema) => "CREATE SCHEMA " + Quote(schema);
     public static string BuildDropSchema(string schema) => "DROP SCHEMA IF EXISTS " + Quote(schema);

@@ -73,6 +73,23 @@ namespace MySqlX.XDevAPI
 
     // as the server answered when the schema was read or made
     public bool ExistsInDatabase { get; }
+
+    public Collection CreateCollection(string collection)
+    {
+      Session.XSession.ExecuteAdmin("create_collection", Name, collection);
+      return GetCollection(collection);
+    }
+
+    public Collection GetCollection(string collection) => new Collection { Schema = this, Name = collection };
+
+    // by name
+    public Dictionary<string, Collection> GetCollections() => Objects("COLLECTION").ToDictionary(name => name, GetCollection);
+
+    public void DropCollection(string collection) => Session.XSession.ExecuteAdmin("drop_collection", Name, collection);
+
+    // the names of the schema's objects of a type: COLLECTION, TABLE or VIEW
+    private IEnumerable<string> Objects(string type) =>
+      Session.XSession.ExecuteAdmin("list_objects", Name).FetchAll().Where(row => (string)row["type"] == type).Select(row => (string)row["name"]);
   }
 
   public sealed class MySqlXConnectionStringBuilder : MySqlConnectionStringBuilder

@@ -19,6 +19,7 @@ namespace MySqlX.XDevAPI.Common
     protected List<T> _data = new List<T>();
     private readonly List<(Column[] columns, List<T> items)> _resultSets = new List<(Column[], List<T>)>();
     private int _resultSet, _position = -1;
+    private bool _fetched;
 
     internal BufferingResult() { }
 
@@ -73,12 +74,20 @@ namespace MySqlX.XDevAPI.Common
       if (_position + 1 >= _data.Count)
         return false;
       _position++;
+      _fetched = false;
       return true;
     }
 
     public T Current => _position >= 0 && _position < _data.Count ? _data[_position] : null;
 
-    public T FetchOne() => Next() ? Current : null;
+    // the item Next moved to, if not fetched yet; otherwise the one after it
+    public T FetchOne()
+    {
+      if ((_position < 0 || _fetched) && !Next())
+        return null;
+      _fetched = true;
+      return Current;
+    }
 
     public List<T> FetchAll()
     {
