@@ -83,13 +83,20 @@ namespace MySqlX.XDevAPI
     public Collection GetCollection(string collection) => new Collection { Schema = this, Name = collection };
 
     // by name
-    public Dictionary<string, Collection> GetCollections() => Objects("COLLECTION").ToDictionary(name => name, GetCollection);
+    public Dictionary<string, Collection> GetCollections() =>
+      Objects().Where(o => o.type == "COLLECTION").ToDictionary(o => o.name, o => GetCollection(o.name));
 
     public void DropCollection(string collection) => Session.XSession.ExecuteAdmin("drop_collection", Name, collection);
 
-    // the names of the schema's objects of a type: COLLECTION, TABLE or VIEW
-    private IEnumerable<string> Objects(string type) =>
-      Session.XSession.ExecuteAdmin("list_objects", Name).FetchAll().Where(row => (string)row["type"] == type).Select(row => (string)row["name"]);
+    public Table GetTable(string table) => new Table { Schema = this, Name = table, IsView = Objects().Contains((table, "VIEW")) };
+
+    // tables and views
+    public List<Table> GetTables() =>
+      Objects().Where(o => o.type != "COLLECTION").Select(o => new Table { Schema = this, Name = o.name, IsView = o.type == "VIEW" }).ToList();
+
+    // the schema's objects and their types: COLLECTION, TABLE or VIEW
+    private IEnumerable<(string name, string type)> Objects() =>
+      Session.XSession.ExecuteAdmin("list_objects", Name).FetchAll().Select(row => ((string)row["name"], (string)row["type"]));
   }
 
   public sealed class MySqlXConnectionStringBuilder : MySqlConnectionStringBuilder

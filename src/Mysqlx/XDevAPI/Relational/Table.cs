@@ -18,7 +18,8 @@ namespace MySqlX.XDevAPI.Relational
 
     bool GetIsView()
     {
-      return false;
+      var sql = "SELECT COUNT(*) FROM information_schema.VIEWS WHERE TABLE_SCHEMA = ? AND TABLE_NAME = ?";
+      return (long)new SqlStatement((Session)Session, sql).Bind(Schema.Name, Name).Execute().Rows[0][0] != 0;
     }
 
     public TableSelectStatement Select(params string[] columns)
