@@ -84,7 +84,7 @@ partial class XSession
       case ClientMessages.Types.Type.SessAuthenticateStart:
         // PLAIN: schema, user and password, which MariaDB checks by logging in
         string[] parts = AuthenticateStart.Parser.ParseFrom(payload).AuthData.ToStringUtf8().Split('\0');
-        var settings = new MySqlConnectionStringBuilder(mariadb) { Database = parts[0], UserID = parts[1], Password = parts[2] };
+        var settings = new MySqlConnectionStringBuilder(mariadb) { Database = parts[0], UserID = parts[1], Password = parts[2], AllowUserVariables = true };
         db = new MySqlConnection(settings.ConnectionString);
         db.Open();
         Send(ServerMessages.Types.Type.SessAuthenticateOk, new AuthenticateOk());

@@ -6,14 +6,21 @@ namespace MySqlX.Failover
 
     protected internal override void SetInitialActiveServer()
     {
+      ActiveHost = Hosts[0];
+      ActiveHost.IsActive = true;
     }
 
     /// <summary>
-    /// Returns null, so callers get no next host to try.
+    /// The host after the active one, which becomes active; null after the last.
     /// </summary>
     protected internal override XServer GetNextHost()
     {
-      return null;
+      ActiveHost.IsActive = false;
+      int next = Hosts.IndexOf(ActiveHost) + 1;
+      ActiveHost = next < Hosts.Count ? Hosts[next] : null;
+      if (ActiveHost != null)
+        ActiveHost.IsActive = true;
+      return ActiveHost;
     }
   }
 }

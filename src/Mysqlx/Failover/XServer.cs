@@ -16,11 +16,11 @@ namespace MySqlX.Failover
       set => _isActive = value;
     }
 
-    /// <summary>
-    /// Arguments are not stored: Host stays null, and Port and Priority stay zero.
-    /// </summary>
     internal XServer(string host, int port, int priority)
     {
+      Host = host;
+      Port = port;
+      Priority = priority;
     }
   }
 }

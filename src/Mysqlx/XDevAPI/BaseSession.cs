@@ -138,10 +138,20 @@ namespace MySqlX.XDevAPI
       Open();
     }
 
-    // the schema named at login is current and the default
+    // the schema named at login is current and the default; several hosts are tried through failover
     private void Open()
     {
-      _internalSession = InternalSession.GetSession(Settings);
+      List<XServer> hosts = Regex.Matches(Settings.Server, @"\(address=([^,)]+)(?:,priority=(\d+))?\)|[^,()]+").Select(m => m.Groups[1].Success
+        ? ParseServer(m.Groups[1].Value + "," + (m.Groups[2].Success ? m.Groups[2].Value : "-1"), false)
+        : ParseServer(m.Value.Contains(':') ? m.Value.Trim() : m.Value.Trim() + ":" + Settings.Port, false)).ToList();
+      if (hosts.Count > 1)
+      {
+        FailoverManager.SetHostList(hosts, hosts.Any(h => h.Priority >= 0) ? FailoverMethod.Priority : FailoverMethod.Sequential);
+        _internalSession = FailoverManager.AttemptConnection(Settings.ConnectionString, out string connectionString);
+        Settings = new MySqlXConnectionStringBuilder(connectionString);
+      }
+      else
+        _internalSession = InternalSession.GetSession(Settings);
       if (Settings.InitialCatalog.Length > 0)
         DefaultSchema = Schema = new Schema(this, Settings.InitialCatalog, true);
     }
@@ -319,6 +329,7 @@ namespace MySqlX.XDevAPI
             Rollback();
           IdleSince = DateTime.Now;
           _internalSession.Reset();
+          _client.ReleaseSession(this);
         }
       }
       else
@@ -411,6 +422,11 @@ namespace MySqlX.XDevAPI
       if (!connectionData.Contains("://"))
         connectionData = prefix + connectionData;
 
+      // a bracketed list of hosts is no URI host: it is taken out here and given as the server
+      Match hostList = Regex.Match(connectionData, @"@\[([^\]]*[,(][^\]]*)\]");
+      if (hostList.Success)
+        connectionData = connectionData.Remove(hostList.Index + 1, hostList.Length - 1).Insert(hostList.Index + 1, "localhost");
+
       var uri = new Uri(connectionData);
       // An empty user info still splits into one empty element, so a "user id=" entry is always
       // written; "root:pw" gives user id=root and password=pw.
@@ -423,7 +439,7 @@ namespace MySqlX.XDevAPI
       if (userInfo.Length > 1)
         connString += $"password={userInfo[1]};";
       if (uri.Host != null)
-        connString += $"server={uri.Host};";
+        connString += $"server={(hostList.Success ? $"\"{hostList.Groups[1].Value}\"" : uri.Host)};";
       // A port of -1 means the text named no port and the scheme has no default, so no port key is
       // added.
       if (uri.Port != -1)

@@ -144,7 +144,10 @@ namespace MySqlX.XDevAPI
                         {
                             // wait until there's a session in the queue or we can create a new one
                             if (!_sessionIdleEvent.WaitOne(timeToWait))
+                            {
+                                timeToWait = 0;
                                 break; // reached timeout
+                            }
 
                             // A signal means a session was released, so take it from the queue. A
                             // waiter also creates the pool's first session itself if none has been
@@ -165,9 +168,9 @@ namespace MySqlX.XDevAPI
                         // true if no thread waiting for the session
                         var oneSessionOnlyIsAwaiting = (_waitingCount == 0 && _sessionIdleEvent.WaitOne(0));
 
-                        // Nothing usable was obtained, so any closed session is discarded and a
-                        // new one is tried in its place.
-                        if (session == null || session.InternalClosed)
+                        // A closed session that was obtained is discarded and a new one is tried
+                        // in its place; a wait that ran out ends in the timeout below.
+                        if (session != null && session.InternalClosed)
                         {
 
                             Session ns;

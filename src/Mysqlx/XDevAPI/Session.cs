@@ -39,10 +39,15 @@ namespace MySqlX.XDevAPI
 
     internal SqlResult SQL(SqlStatement statement) => XSession.ExecuteSql(statement.SQL, statement.parameters);
 
+    // the pool's idle limit applies to the session's connection
     internal Client Client
     {
       get { return _client; }
-      set { _client = value; }
+      set
+      {
+        _client = value;
+        InternalConnection.IdleTimeout = value?.PoolingOptions?.MaxIdleTime ?? 0;
+      }
     }
 
     internal bool InternalClosed => InternalConnection == null || InternalConnection.IsClosed;
