@@ -10,6 +10,9 @@ namespace Renci.SshNet.Security
     /// <see href="http://tools.ietf.org/html/rfc4419">RFC4419</see> <seealso href="http://tools.ietf.org/html/rfc4253#section-8">RFC4253</seealso>
     internal abstract class KeyExchangeDiffieHellmanGroupExchangeShaBase : KeyExchangeDiffieHellman
     {
+        // the group sizes, in bits, asked for
+        private const uint MinimumGroupSize = 1024, PreferredGroupSize = 2048, MaximumGroupSize = 8192;
+
         /// <summary>
         /// Calculates the exchange hash.
         /// </summary>
@@ -22,7 +25,16 @@ namespace Renci.SshNet.Security
 // cover the requested minimum, preferred and maximum group sizes, then the prime and generator the
 // server sent, then e, f and K. Client and server have to hash exactly the same bytes in the same
 // order, or the server's signature over the hash will not verify.
-return default;
+            var hashData = new ExchangeHashData
+            {
+                Values = new object[]
+                {
+                    Session.ClientVersion, Session.ServerVersion, _clientPayload, _serverPayload, _hostKey,
+                    MinimumGroupSize, PreferredGroupSize, MaximumGroupSize, _prime, _group,
+                    _clientExchangeValue, _serverExchangeValue, SharedKey,
+                },
+            };
+            return Hash(hashData.GetBytes());
         }
 
         /// <summary>
@@ -32,6 +44,14 @@ return default;
         /// <param name="message">The <see cref="KeyExchangeInitMessage"/> to start the key exchange with</param>
         public override void Start(Session session, KeyExchangeInitMessage message)
         {
+            base.Start(session, message);
+            session.KeyExchangeDhGroupExchangeGroupReceived += Session_KeyExchangeDhGroupExchangeGroupReceived;
+            session.SendMessage(new KeyExchangeDhGroupExchangeRequest
+            {
+                Minimum = MinimumGroupSize,
+                Preferred = PreferredGroupSize,
+                Maximum = MaximumGroupSize,
+            });
         }
 
         /// <summary>
@@ -42,6 +62,10 @@ return default;
         /// </remarks>
         public override void Finish()
         {
+            Session.KeyExchangeDhGroupExchangeGroupReceived -= Session_KeyExchangeDhGroupExchangeGroupReceived;
+            Session.KeyExchangeDhGroupExchangeReplyReceived -= Session_KeyExchangeDhGroupExchangeReplyReceived;
+            if (!ValidateExchangeHash())
+                throw new SshConnectionException("Key exchange negotiation failed.");
         }
 
         #region Session message handlers
@@ -53,6 +77,12 @@ return default;
         /// <param name="e">The <see cref="MessageEventArgs{KeyExchangeDhGroupExchangeGroup}"/> instance containing the event data.</param>
         private void Session_KeyExchangeDhGroupExchangeGroupReceived(object sender, MessageEventArgs<KeyExchangeDhGroupExchangeGroup> e)
         {
+            Session.KeyExchangeDhGroupExchangeGroupReceived -= Session_KeyExchangeDhGroupExchangeGroupReceived;
+            _prime = e.Message.SafePrime;
+            _group = e.Message.SubGroup;
+            Session.KeyExchangeDhGroupExchangeReplyReceived += Session_KeyExchangeDhGroupExchangeReplyReceived;
+            PopulateClientExchangeValue();
+            Session.SendMessage(new KeyExchangeDhGroupExchangeInit(_clientExchangeValue));
         }
 
         /// <summary>
@@ -62,7 +92,33 @@ return default;
         /// <param name="e">The <see cref="MessageEventArgs{KeyExchangeDhGroupExchangeReply}"/> instance containing the event data.</param>
         private void Session_KeyExchangeDhGroupExchangeReplyReceived(object sender, MessageEventArgs<KeyExchangeDhGroupExchangeReply> e)
         {
+            Session.KeyExchangeDhGroupExchangeReplyReceived -= Session_KeyExchangeDhGroupExchangeReplyReceived;
+            HandleServerDhReply(e.Message.HostKey, e.Message.F, e.Message.Signature);
         }
         #endregion
+
+        /// <summary>
+        /// The hashed values in order: strings, binary strings, the group sizes as uint32 and the numbers as mpint.
+        /// </summary>
+        private class ExchangeHashData : SshData
+        {
+            public object[] Values { get; set; }
+
+            protected override void LoadData()
+            {
+                throw new System.NotSupportedException();
+            }
+
+            protected override void SaveData()
+            {
+                foreach (object value in Values)
+                {
+                    if (value is string s) Write(s);
+                    else if (value is byte[] bytes) WriteBinaryString(bytes);
+                    else if (value is uint u) Write(u);
+                    else Write((BigInteger)value);
+                }
+            }
+        }
     }
 }

@@ -18,7 +18,7 @@ namespace Renci.SshNet.Security
         protected override int HashSize {
             // SHA-1 yields a 160-bit (20-byte) digest, so the exchange hash for group1 and group14
             // has this size.
-            get { return default; }
+            get { return 160; }
         }
 
         /// <summary>
@@ -32,7 +32,23 @@ namespace Renci.SshNet.Security
 // The hash covers, in this order: client version, server version, client KEXINIT payload, server
 // KEXINIT payload, host key, e, f and K. Any change to the order or encoding makes the server's
 // signature over the hash fail to verify.
-return default;
+            var hashData = new ExchangeHashData
+            {
+                ClientVersion = Session.ClientVersion,
+                ServerVersion = Session.ServerVersion,
+                ClientPayload = _clientPayload,
+                ServerPayload = _serverPayload,
+                HostKey = _hostKey,
+                ClientExchangeValue = _clientExchangeValue,
+                ServerExchangeValue = _serverExchangeValue,
+                SharedKey = SharedKey,
+            };
+            return Hash(hashData.GetBytes());
+        }
+
+        protected override byte[] Hash(byte[] hashData)
+        {
+            return System.Security.Cryptography.SHA1.HashData(hashData);
         }
         /// <summary>
         /// Gets the group prime value.
@@ -49,6 +65,12 @@ return default;
         /// <param name="message">The <see cref="KeyExchangeInitMessage"/> to start the key exchange with</param>
         public override void Start(Session session, KeyExchangeInitMessage message)
         {
+            base.Start(session, message);
+            _prime = GroupPrime;
+            _group = 2;
+            session.KeyExchangeDhReplyMessageReceived += Session_KeyExchangeDhReplyMessageReceived;
+            PopulateClientExchangeValue();
+            session.SendMessage(new KeyExchangeDhInitMessage(_clientExchangeValue));
         }
 
         /// <summary>
@@ -59,6 +81,9 @@ return default;
         /// </remarks>
         public override void Finish()
         {
+            Session.KeyExchangeDhReplyMessageReceived -= Session_KeyExchangeDhReplyMessageReceived;
+            if (!ValidateExchangeHash())
+                throw new SshConnectionException("Key exchange negotiation failed.");
         }
 
         #region Session message handlers
@@ -70,6 +95,8 @@ return default;
         /// <param name="e">The <see cref="MessageEventArgs{KeyExchangeDhReplyMessage}"/> instance containing the event data.</param>
         private void Session_KeyExchangeDhReplyMessageReceived(object sender, MessageEventArgs<KeyExchangeDhReplyMessage> e)
         {
+            Session.KeyExchangeDhReplyMessageReceived -= Session_KeyExchangeDhReplyMessageReceived;
+            HandleServerDhReply(e.Message.HostKey, e.Message.F, e.Message.Signature);
         }
         #endregion
 
@@ -110,17 +137,39 @@ return default;
 
             public BigInteger SharedKey { private get; set; }
 
+            // each string and binary string has a 4-byte length; an mpint may gain a leading zero
             protected override int BufferCapacity
             {
-                get { return default; }
+                get
+                {
+                    return base.BufferCapacity + 4 + ClientVersion.Length + 4 + ServerVersion.Length + 4 + ClientPayload.Length +
+                        4 + ServerPayload.Length + 4 + HostKey.Length + 5 + ClientExchangeValue.ToByteArray().Length +
+                        5 + ServerExchangeValue.ToByteArray().Length + 5 + SharedKey.ToByteArray().Length;
+                }
             }
 
             protected override void LoadData()
             {
+                ClientVersion = ReadString();
+                ServerVersion = ReadString();
+                ClientPayload = ReadBinary();
+                ServerPayload = ReadBinary();
+                HostKey = ReadBinary();
+                ClientExchangeValue = ReadBigInt();
+                ServerExchangeValue = ReadBigInt();
+                SharedKey = ReadBigInt();
             }
 
             protected override void SaveData()
             {
+                Write(ClientVersion);
+                Write(ServerVersion);
+                WriteBinaryString(ClientPayload);
+                WriteBinaryString(ServerPayload);
+                WriteBinaryString(HostKey);
+                Write(ClientExchangeValue);
+                Write(ServerExchangeValue);
+                Write(SharedKey);
             }
         }
     }
