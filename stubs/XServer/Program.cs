@@ -189,9 +189,6 @@ partial class XSession
     {
       Type = type,
       Name = column.ColumnName,
-      OriginalName = column.BaseColumnName ?? "",
-      OriginalTable = column.BaseTableName ?? "",
-      Schema = column.BaseSchemaName ?? "",
       Length = (uint)(column.ColumnSize ?? 0),
       Collation = column.DataType == typeof(byte[]) ? 63UL : 45UL
     });

@@ -11,7 +11,6 @@ namespace MySql.Data.MySqlClient
   /// </summary>
   internal interface IDriver
   {
-    int ThreadId { get; }
     DBVersion Version { get; }
     ServerStatusFlags ServerStatus { get; }
     int WarningCount { get; }
@@ -59,8 +58,6 @@ namespace MySql.Data.MySqlClient
     public bool HasWarnings => handler.WarningCount > 0;
 
     public DBVersion Version => handler.Version;
-
-    public int ThreadId => handler.ThreadId;
 
     public bool HasMoreResults => (handler.ServerStatus & ServerStatusFlags.MoreResults) != 0;
 

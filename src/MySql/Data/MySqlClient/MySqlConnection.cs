@@ -135,9 +135,7 @@ namespace MySql.Data.MySqlClient
       return new MySqlTransaction(this, isolationLevel);
     }
 
-    public new MySqlCommand CreateCommand() => new MySqlCommand(null, this);
-
-    protected override DbCommand CreateDbCommand() => CreateCommand();
+    protected override DbCommand CreateDbCommand() => new MySqlCommand(null, this);
 
     internal static string IsolationLevelSql(string level) =>
       "SET TRANSACTION ISOLATION LEVEL " + Regex.Replace(level, "(?<=[a-z])(?=[A-Z])", " ").ToUpperInvariant();

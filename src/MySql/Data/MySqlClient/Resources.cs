@@ -13,7 +13,6 @@ namespace MySql.Data.MySqlClient.Properties
     public const string AuthenticationMethodNotSupported = "Authentication method '{0}' is not supported.";
     public const string ConnectionNotOpen = "The connection must be valid and open.";
     public const string ParameterNotFound = "Parameter '{0}' not found in the collection.";
-    public const string NoNestedTransactions = "Nested transactions are not supported.";
     public const string TransactionNotActive = "The transaction is already committed or rolled back.";
     public const string NoServerSSLSupport = "The server does not support TLS, which the connection's SslMode requires.";
     public const string DataTypeConvertionNotSupported = "The value cannot be converted to the type asked for.";

@@ -14,9 +14,6 @@ namespace MySqlX.XDevAPI.Relational
     internal Column(ColumnMetaData metadata)
     {
       ColumnLabel = metadata.Name;
-      ColumnName = metadata.OriginalName;
-      TableName = metadata.OriginalTable;
-      SchemaName = metadata.Schema;
       Length = metadata.Length;
       ContentType = metadata.ContentType;
       ValueDecoder decoder = XValueDecoderFactory.GetValueDecoder(this, metadata.Type);
@@ -35,9 +32,6 @@ namespace MySqlX.XDevAPI.Relational
     }
 
     public string ColumnLabel { get; }
-    public string ColumnName { get; }
-    public string TableName { get; }
-    public string SchemaName { get; }
     public uint Length { get; }
     public ColumnType Type { get; internal set; }
 
