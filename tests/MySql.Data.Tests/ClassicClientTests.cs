@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using MySql.Data.MySqlClient;
 using Xunit;
 
@@ -87,6 +88,35 @@ namespace MySql.Data.Tests
       Assert.Equal(9007199254740994L, reader.GetInt64(1));
       Assert.Equal(0.25, reader.GetDouble(2));
       Assert.Equal(1L, reader.GetValue(3));
+    }
+
+    [Fact]
+    public void StoresDateTimeTimeAndNumberParametersInAnyCulture()
+    {
+      var culture = CultureInfo.CurrentCulture;
+      CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+      try
+      {
+        using var connection = Open();
+        new MySqlCommand("CREATE TEMPORARY TABLE p (dt DATETIME(6), tm TIME(6), d DOUBLE, m DECIMAL(8,3))", connection).ExecuteNonQuery();
+        foreach (bool prepare in new[] { false, true })
+        {
+          var command = new MySqlCommand("INSERT INTO p VALUES (@dt, @tm, @d, @m)", connection);
+          command.Parameters.Add(new MySqlParameter("@dt", new DateTime(2024, 2, 29, 13, 45, 56).AddTicks(1234560)));
+          command.Parameters.Add(new MySqlParameter("@tm", -new TimeSpan(1, 2, 3, 4, 500)));
+          command.Parameters.Add(new MySqlParameter("@d", 1.5));
+          command.Parameters.Add(new MySqlParameter("@m", 2.25m));
+          if (prepare)
+            command.Prepare();
+          command.ExecuteNonQuery();
+        }
+        Assert.Equal("2024-02-29 13:45:56.123456 -26:03:04.500000 1.5 2.250|2024-02-29 13:45:56.123456 -26:03:04.500000 1.5 2.250",
+          Scalar(connection, "SELECT GROUP_CONCAT(CONCAT_WS(' ', dt, tm, d, m) SEPARATOR '|') FROM p"));
+      }
+      finally
+      {
+        CultureInfo.CurrentCulture = culture;
+      }
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using MySql.Data.MySqlClient;
 using Xunit;
 
@@ -45,6 +46,33 @@ namespace MySql.Data.Tests
         command.Parameters["s"].Value = "x";
       }
       Assert.Equal(new[] { "2 1.5  True @id ?", "3 2.5 three True @id ?" }, rows);
+    }
+
+    [Fact]
+    public void PreparedRowsReadEachColumnTypeAsTextRowsDo()
+    {
+      using var connection = ClassicClientTests.Open();
+      Command(connection, "CREATE TEMPORARY TABLE v (id INT, ti TINYINT, si SMALLINT, bi BIGINT, u INT UNSIGNED, f FLOAT, " +
+        "d DOUBLE, m DECIMAL(8,3), dt DATE, ts DATETIME(6), tm TIME, s VARCHAR(9))").ExecuteNonQuery();
+      Command(connection, "INSERT INTO v VALUES (1, -5, -300, -5000000000, 4000000000, 1.5, 2.25, -12.345, '2024-01-02', " +
+        "'2024-01-02 03:04:05.123456', '-27:01:02', 'one'), (2, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL)").ExecuteNonQuery();
+      var prepared = Command(connection, "SELECT * FROM v WHERE id >= @id", ("@id", 1L));
+      prepared.Prepare();
+      string Rows(MySqlCommand command)
+      {
+        var values = new List<string>();
+        using (var reader = command.ExecuteReader())
+          while (reader.Read())
+            for (int i = 0; i < reader.FieldCount; i++)
+              values.Add(reader.GetFieldType(i).Name + " " + (reader.GetValue(i) is DateTime t ? t.ToString("o") : Convert.ToString(reader.GetValue(i), CultureInfo.InvariantCulture)));
+        return string.Join(", ", values);
+      }
+      string text = Rows(Command(connection, "SELECT * FROM v WHERE id >= 1"));
+      Assert.StartsWith("Int64 1, Int64 -5, Int64 -300, Int64 -5000000000, Int64 4000000000, Single 1.5, Double 2.25, Decimal -12.345, " +
+        "DateTime 2024-01-02T00:00:00.0000000, DateTime 2024-01-02T03:04:05.1234560, TimeSpan -1.03:01:02, String one, Int64 2, Int64 , ", text);
+      Assert.Equal(text, Rows(prepared));
+      prepared.Parameters["@id"].Value = 2L;
+      Assert.Equal(Rows(Command(connection, "SELECT * FROM v WHERE id >= 2")), Rows(prepared));
     }
 
     [Fact]

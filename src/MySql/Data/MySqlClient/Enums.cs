@@ -7,8 +7,19 @@ namespace MySql.Data.MySqlClient
   /// </summary>
   public enum MySqlDbType
   {
+    Byte = 1,
+    Int16 = 2,
+    Int32 = 3,
     Float = 4,
+    Double = 5,
+    Timestamp = 7,
     Int64 = 8,
+    Int24 = 9,
+    Date = 10,
+    Time = 11,
+    DateTime = 12,
+    Year = 13,
+    Decimal = 246,
     VarString = 253,
     LongText = 251
   }

@@ -11,6 +11,7 @@ namespace MySql.Data.MySqlClient
     public int CharacterSetIndex { get; private set; }
     public long ColumnLength { get; private set; }
     public MySqlDbType Type { get; private set; }
+    public bool IsUnsigned { get; private set; }
     public long MaxLength { get; set; }
 
     public static MySqlField Read(MySqlPacket packet, Driver driver)
@@ -23,29 +24,27 @@ namespace MySql.Data.MySqlClient
       packet.ReadFieldLength();  // length of the fixed fields
       field.CharacterSetIndex = packet.ReadInteger(2);
       field.ColumnLength = (long)packet.ReadULong(4);
-      switch (packet.ReadByte())
-      {
-        case 1: case 2: case 3: case 8: case 9: case 13:  // the integer types and YEAR
-          field.Type = MySqlDbType.Int64;
-          break;
-        case 4:
-          field.Type = MySqlDbType.Float;
-          break;
-        default:
-          field.Type = field.ColumnLength == uint.MaxValue ? MySqlDbType.LongText : MySqlDbType.VarString;
-          break;
-      }
+      // the wire type where MySqlDbType names it, else text
+      var type = (MySqlDbType)packet.ReadByte();
+      field.IsUnsigned = (packet.ReadInteger(2) & 32) != 0;  // UNSIGNED_FLAG
+      field.Type = System.Enum.IsDefined(type) ? type : field.ColumnLength == uint.MaxValue ? MySqlDbType.LongText : MySqlDbType.VarString;
       return field;
     }
 
-    public IMySqlValue GetValueObject() => GetIMySqlValue(Type);
+    public IMySqlValue GetValueObject() => GetIMySqlValue(Type, IsUnsigned);
 
-    internal static IMySqlValue GetIMySqlValue(MySqlDbType type)
+    internal static IMySqlValue GetIMySqlValue(MySqlDbType type, bool isUnsigned = false)
     {
       switch (type)
       {
         case MySqlDbType.Int64: return new MySqlInt64(true);
+        case MySqlDbType.Byte: case MySqlDbType.Int16: case MySqlDbType.Year: case MySqlDbType.Int24: case MySqlDbType.Int32:
+          return new MySqlInt32(type, isUnsigned, true);
         case MySqlDbType.Float: return new MySqlSingle(true);
+        case MySqlDbType.Double: return new MySqlDouble(true);
+        case MySqlDbType.Decimal: return new MySqlDecimal(true);
+        case MySqlDbType.Date: case MySqlDbType.DateTime: case MySqlDbType.Timestamp: return new MySqlDateTime(type, true);
+        case MySqlDbType.Time: return new MySqlTimeSpan(true);
         default: return new MySqlString(type, true);
       }
     }

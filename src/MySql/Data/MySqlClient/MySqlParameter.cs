@@ -52,8 +52,14 @@ namespace MySql.Data.MySqlClient
             return MySqlDbType.Int64;
           case TypeCode.Single:
             return MySqlDbType.Float;
+          case TypeCode.Double:
+            return MySqlDbType.Double;
+          case TypeCode.Decimal:
+            return MySqlDbType.Decimal;
+          case TypeCode.DateTime:
+            return MySqlDbType.DateTime;
           default:
-            return MySqlDbType.VarString;
+            return Value is TimeSpan ? MySqlDbType.Time : MySqlDbType.VarString;
         }
       }
       set { mySqlDbType = value; }
@@ -61,8 +67,24 @@ namespace MySql.Data.MySqlClient
 
     public override DbType DbType
     {
-      get { return MySqlDbType == MySqlDbType.Int64 ? DbType.Int64 : MySqlDbType == MySqlDbType.Float ? DbType.Single : DbType.String; }
-      set { MySqlDbType = value == DbType.Int64 ? MySqlDbType.Int64 : value == DbType.Single ? MySqlDbType.Float : MySqlDbType.VarString; }
+      get
+      {
+        return MySqlDbType switch
+        {
+          MySqlDbType.Int64 => DbType.Int64, MySqlDbType.Float => DbType.Single, MySqlDbType.Double => DbType.Double,
+          MySqlDbType.Decimal => DbType.Decimal, MySqlDbType.DateTime => DbType.DateTime, MySqlDbType.Time => DbType.Time,
+          _ => DbType.String
+        };
+      }
+      set
+      {
+        MySqlDbType = value switch
+        {
+          DbType.Int64 => MySqlDbType.Int64, DbType.Single => MySqlDbType.Float, DbType.Double => MySqlDbType.Double,
+          DbType.Decimal => MySqlDbType.Decimal, DbType.DateTime => MySqlDbType.DateTime, DbType.Time => MySqlDbType.Time,
+          _ => MySqlDbType.VarString
+        };
+      }
     }
 
     public override void ResetDbType() => mySqlDbType = null;
