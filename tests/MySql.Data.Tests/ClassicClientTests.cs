@@ -60,6 +60,7 @@ namespace MySql.Data.Tests
       Assert.Equal("s", reader.GetName(2));
       Assert.Equal(1, reader.GetOrdinal("F"));
       Assert.True(reader.Read());
+      Assert.True(reader.HasRows);
       Assert.Equal(1L, reader.GetValue(0));
       Assert.Equal(1.5f, reader.GetValue(1));
       Assert.Equal("one", reader["s"]);

@@ -114,6 +114,26 @@ namespace MySql.Data.Tests
       Assert.Equal(first, Call("sp_other"));
       Assert.Equal(first, Call("sp_io"));
 
+      // a function is selected into the ReturnValue parameter and cached; the cache tells databases apart
+      Command(connection, "DROP FUNCTION IF EXISTS f_add; CREATE FUNCTION f_add(x INT, y INT) RETURNS INT RETURN x + y; " +
+        "CREATE DATABASE IF NOT EXISTS test_b; DROP PROCEDURE IF EXISTS test_b.f_add; CREATE PROCEDURE test_b.f_add(IN x INT) SELECT x * 10").ExecuteNonQuery();
+      long Add()
+      {
+        long before = Selects(connection);
+        var command = Command(connection, "f_add", ("@x", 2L), ("@y", 3L), ("@r", null));
+        command.CommandType = CommandType.StoredProcedure;
+        command.Parameters["@r"].Direction = ParameterDirection.ReturnValue;
+        command.ExecuteNonQuery();
+        Assert.Equal(5L, command.Parameters["@r"].Value);
+        return Selects(connection) - before;
+      }
+      Assert.Equal(Add() - 2, Add());
+      connection.ChangeDatabase("test_b");
+      var procedure = Command(connection, "f_add", ("@x", 2L));
+      procedure.CommandType = CommandType.StoredProcedure;
+      Assert.Equal(20L, procedure.ExecuteScalar());
+      connection.ChangeDatabase("test");
+
       var missing = Command(connection, "sp_missing");
       missing.CommandType = CommandType.StoredProcedure;
       Assert.Throws<MySqlException>(() => missing.ExecuteNonQuery());

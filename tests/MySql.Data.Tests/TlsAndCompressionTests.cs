@@ -91,6 +91,17 @@ namespace MySql.Data.Tests
       for (int n = 0; n < read.Length;)
         n += reader.Read(read, n, read.Length - n);
       Assert.Equal(small.Concat(large), read);
+
+      // what passes 16 MB follows in a packet numbered one more
+      wire = new MemoryStream();
+      writer = new CompressedStream(wire);
+      byte[] huge = new byte[0xffffff + 10];
+      huge[3] = 6;
+      writer.Write(huge, 0, huge.Length);
+      writer.Flush();
+      sent = wire.ToArray();
+      Assert.Equal(new byte[] { 6, 0xff, 0xff, 0xff }, sent.Skip(3).Take(4).ToArray());
+      Assert.Equal(new byte[] { 10, 0, 0, 7, 0, 0, 0 }, sent.Skip(7 + (sent[0] | sent[1] << 8 | sent[2] << 16)).Take(7).ToArray());
     }
   }
 }

@@ -199,18 +199,26 @@ namespace MySql.Data.MySqlClient
             return count;
         }
 
-        // the packet takes the sequence number of the first packet it carries
+        // the first packet takes the sequence number of the first packet it carries; what passes its 3-byte
+        // length goes in further packets, each numbered one more
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void CompressAndSendCache()
         {
-            MemoryStream compressed = CompressCache();
-            MemoryStream payload = compressed ?? cache;
-            int unCompressedLength = compressed == null ? 0 : (int)cache.Length;
-            byte[] header = {
-                (byte)payload.Length, (byte)(payload.Length >> 8), (byte)(payload.Length >> 16), cache.GetBuffer()[3],
-                (byte)unCompressedLength, (byte)(unCompressedLength >> 8), (byte)(unCompressedLength >> 16) };
-            baseStream.Write(header, 0, header.Length);
-            payload.WriteTo(baseStream);
+            byte[] data = cache.ToArray();
+            byte sequence = data[3];
+            for (int offset = 0; offset < data.Length; offset += 0xffffff)
+            {
+                cache.SetLength(0);
+                cache.Write(data, offset, Math.Min(0xffffff, data.Length - offset));
+                MemoryStream compressed = CompressCache();
+                MemoryStream payload = compressed ?? cache;
+                int unCompressedLength = compressed == null ? 0 : (int)cache.Length;
+                byte[] header = {
+                    (byte)payload.Length, (byte)(payload.Length >> 8), (byte)(payload.Length >> 16), sequence++,
+                    (byte)unCompressedLength, (byte)(unCompressedLength >> 8), (byte)(unCompressedLength >> 16) };
+                baseStream.Write(header, 0, header.Length);
+                payload.WriteTo(baseStream);
+            }
             cache.SetLength(0);
         }
 

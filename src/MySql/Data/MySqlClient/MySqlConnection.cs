@@ -55,9 +55,10 @@ namespace MySql.Data.MySqlClient
           commandInterceptor = new CommandInterceptor(this);
           commandInterceptor.LoadInterceptors(settings.CommandInterceptors);
         }
-        // inside a transaction scope, a connection with the same settings takes over the scope's driver
+        // inside a transaction scope, a connection with the same settings takes over the scope's driver once the
+        // connection holding it has closed
         Driver shared = current == null ? null : DriverTransactionManager.GetDriverInTransaction(current);
-        if (shared != null && shared.Settings.ConnectionString == settings.ConnectionString)
+        if (shared != null && shared.Connection.State != ConnectionState.Open && shared.Connection.ConnectionString == ConnectionString)
         {
           driver = shared;
           driver.Connection = this;

@@ -15,7 +15,7 @@ namespace MySql.Data.MySqlClient
     private readonly Statement statement;
     private MySqlField[] fields;
     private IMySqlValue[] values;
-    private bool moreResults = true, rowPending, rowsLeft, isClosed;
+    private bool moreResults = true, rowPending, rowsLeft, hasRows, isClosed;
     private int affectedRows = -1;
 
     internal MySqlDataReader(MySqlCommand command, Statement statement)
@@ -42,7 +42,7 @@ namespace MySql.Data.MySqlClient
           values = new IMySqlValue[columns];
           // the first row is read ahead, which HasRows tells
           rowsLeft = true;
-          rowPending = FetchRow();
+          hasRows = rowPending = FetchRow();
           return true;
         }
         affectedRows = (affectedRows < 0 ? 0 : affectedRows) + (int)affected;
@@ -102,7 +102,7 @@ namespace MySql.Data.MySqlClient
     }
 
     public override int FieldCount => fields?.Length ?? 0;
-    public override bool HasRows => rowPending;
+    public override bool HasRows => hasRows;
     public override bool IsClosed => isClosed;
     public override int RecordsAffected => affectedRows;
     public override int Depth => 0;

@@ -37,6 +37,7 @@ namespace MySql.Data.MySqlClient
     public override int Size { get; set; }
     public override string SourceColumn { get; set; }
     public override bool SourceColumnNullMapping { get; set; }
+    public override DataRowVersion SourceVersion { get; set; } = DataRowVersion.Default;
 
     // taken from the value unless set
     public MySqlDbType MySqlDbType

@@ -41,11 +41,12 @@ namespace MySql.Data.MySqlClient
       return proc ?? AddNew(conn, spName);
     }
 
-    // a procedure and a function may share a name, so the routine's type is part of the key
+    // database.name: as a lookup names it, or as the entry was found
     internal string GetCacheKey(string spName, ProcedureCacheEntry proc)
     {
-      string type = proc == null ? "PROCEDURE" : (string)proc.procedure.Rows[0]["ROUTINE_TYPE"];
-      return type + ":" + spName.ToLowerInvariant();
+      if (proc != null)
+        spName = proc.procedure.Rows[0]["ROUTINE_SCHEMA"] + "." + proc.procedure.Rows[0]["ROUTINE_NAME"];
+      return spName.Replace("`", "").ToLowerInvariant();
     }
 
     private ProcedureCacheEntry AddNew(MySqlConnection connection, string name)

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 
 namespace MySql.Data.MySqlClient
@@ -9,7 +10,7 @@ namespace MySql.Data.MySqlClient
   /// </summary>
   internal class StoredProcedure : Statement
   {
-    private const string OutPrefix = "@_cnet_out_";
+    private const string OutPrefix = "@_out_value_";
     private readonly List<MySqlParameter> outParameters = new List<MySqlParameter>();
 
     public StoredProcedure(MySqlCommand command, string text) : base(command, text) { }
@@ -18,14 +19,16 @@ namespace MySql.Data.MySqlClient
     {
       MySqlConnection connection = command.Connection;
       ProcedureCache cache = connection.ProcedureCache;
-      ProcedureCacheEntry proc = cache.GetProcedure(connection, commandText, cache.GetCacheKey(commandText, null));
+      string qualifiedName = commandText.Contains('.') ? commandText : connection.Database + "." + commandText;
+      ProcedureCacheEntry proc = cache.GetProcedure(connection, commandText, cache.GetCacheKey(qualifiedName, null));
       string setup = "";
       var args = new List<string>();
       foreach (MySqlSchemaRow row in proc.parameters.Rows)
       {
         string name = (string)row["PARAMETER_NAME"];
         MySqlParameter parameter = (MySqlParameter)Parameters[name];
-        if ((string)row["PARAMETER_MODE"] == "IN")
+        // a function's parameters have no mode
+        if (!(row["PARAMETER_MODE"] is "OUT" or "INOUT"))
         {
           args.Add("@" + name);
           continue;
@@ -35,7 +38,19 @@ namespace MySql.Data.MySqlClient
         args.Add(OutPrefix + name);
         outParameters.Add(parameter);
       }
-      commandText = setup + "CALL " + commandText + "(" + string.Join(", ", args) + ")";
+      string call = commandText + "(" + string.Join(", ", args) + ")";
+      // a function is selected, its value going to the ReturnValue parameter
+      MySqlParameter result = Parameters.Cast<MySqlParameter>().FirstOrDefault(p => p.Direction == ParameterDirection.ReturnValue);
+      if ((string)proc.procedure.Rows[0]["ROUTINE_TYPE"] != "FUNCTION")
+        call = "CALL " + call;
+      else if (result == null)
+        call = "SELECT " + call;
+      else
+      {
+        call = "SELECT " + call + " INTO " + OutPrefix + result.ParameterName.TrimStart('@', '?');
+        outParameters.Add(result);
+      }
+      commandText = setup + call;
       base.Execute();
     }
 
