@@ -103,16 +103,15 @@ namespace MySql.Data.Tests
         foreach (bool prepare in new[] { false, true })
         {
           var command = new MySqlCommand("INSERT INTO p VALUES (@dt, @tm, @d, @m)", connection);
-          command.Parameters.Add(new MySqlParameter("@dt", new DateTime(2024, 2, 29, 13, 45, 56).AddTicks(1234560)));
-          command.Parameters.Add(new MySqlParameter("@tm", -new TimeSpan(1, 2, 3, 4, 500)));
-          command.Parameters.Add(new MySqlParameter("@d", 1.5));
-          command.Parameters.Add(new MySqlParameter("@m", 2.25m));
+          foreach (var (name, value) in new (string, object)[] {
+            ("@dt", new DateTime(2024, 2, 29, 13, 45, 56).AddTicks(1234560)), ("@tm", -new TimeSpan(1, 2, 3, 4, 500)), ("@d", 1.5), ("@m", 2.25m) })
+            command.Parameters.Add(new MySqlParameter(name, value));
           if (prepare)
             command.Prepare();
           command.ExecuteNonQuery();
         }
-        Assert.Equal("2024-02-29 13:45:56.123456 -26:03:04.500000 1.5 2.250|2024-02-29 13:45:56.123456 -26:03:04.500000 1.5 2.250",
-          Scalar(connection, "SELECT GROUP_CONCAT(CONCAT_WS(' ', dt, tm, d, m) SEPARATOR '|') FROM p"));
+        Assert.Equal("2 2024-02-29 13:45:56.123456 -26:03:04.500000 1.5 2.250",
+          Scalar(connection, "SELECT CONCAT_WS(' ', COUNT(*), dt, tm, d, m) FROM p GROUP BY dt, tm, d, m"));
       }
       finally
       {

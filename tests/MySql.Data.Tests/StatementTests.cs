@@ -55,7 +55,7 @@ namespace MySql.Data.Tests
       Command(connection, "CREATE TEMPORARY TABLE v (id INT, ti TINYINT, si SMALLINT, bi BIGINT, u INT UNSIGNED, f FLOAT, " +
         "d DOUBLE, m DECIMAL(8,3), dt DATE, ts DATETIME(6), tm TIME, s VARCHAR(9))").ExecuteNonQuery();
       Command(connection, "INSERT INTO v VALUES (1, -5, -300, -5000000000, 4000000000, 1.5, 2.25, -12.345, '2024-01-02', " +
-        "'2024-01-02 03:04:05.123456', '-27:01:02', 'one'), (2, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL)").ExecuteNonQuery();
+        "'2024-01-02 03:04:05.123456', '-27:01:02', 'one'); INSERT INTO v (id) VALUES (2)").ExecuteNonQuery();
       var prepared = Command(connection, "SELECT * FROM v WHERE id >= @id", ("@id", 1L));
       prepared.Prepare();
       string Rows(MySqlCommand command)

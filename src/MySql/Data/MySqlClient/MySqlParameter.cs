@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
 using System.Data.Common;
+using System.Linq;
 using MySql.Data.Types;
 
 namespace MySql.Data.MySqlClient
@@ -66,26 +68,16 @@ namespace MySql.Data.MySqlClient
       set { mySqlDbType = value; }
     }
 
+    private static readonly Dictionary<MySqlDbType, DbType> dbTypes = new()
+    {
+      [MySqlDbType.Int64] = DbType.Int64, [MySqlDbType.Float] = DbType.Single, [MySqlDbType.Double] = DbType.Double,
+      [MySqlDbType.Decimal] = DbType.Decimal, [MySqlDbType.DateTime] = DbType.DateTime, [MySqlDbType.Time] = DbType.Time
+    };
+
     public override DbType DbType
     {
-      get
-      {
-        return MySqlDbType switch
-        {
-          MySqlDbType.Int64 => DbType.Int64, MySqlDbType.Float => DbType.Single, MySqlDbType.Double => DbType.Double,
-          MySqlDbType.Decimal => DbType.Decimal, MySqlDbType.DateTime => DbType.DateTime, MySqlDbType.Time => DbType.Time,
-          _ => DbType.String
-        };
-      }
-      set
-      {
-        MySqlDbType = value switch
-        {
-          DbType.Int64 => MySqlDbType.Int64, DbType.Single => MySqlDbType.Float, DbType.Double => MySqlDbType.Double,
-          DbType.Decimal => MySqlDbType.Decimal, DbType.DateTime => MySqlDbType.DateTime, DbType.Time => MySqlDbType.Time,
-          _ => MySqlDbType.VarString
-        };
-      }
+      get { return dbTypes.TryGetValue(MySqlDbType, out DbType type) ? type : DbType.String; }
+      set { MySqlDbType = dbTypes.FirstOrDefault(t => t.Value == value, new(MySqlDbType.VarString, value)).Key; }
     }
 
     public override void ResetDbType() => mySqlDbType = null;

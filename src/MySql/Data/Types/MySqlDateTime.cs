@@ -4,9 +4,7 @@ using MySql.Data.MySqlClient;
 
 namespace MySql.Data.Types
 {
-  /// <summary>
-  /// Value holder for DATE, DATETIME and TIMESTAMP columns; the column type is carried per instance.
-  /// </summary>
+  /// <summary>Value holder for DATE, DATETIME and TIMESTAMP columns.</summary>
   internal struct MySqlDateTime : IMySqlValue
   {
     private readonly bool isNull;
@@ -17,7 +15,6 @@ namespace MySql.Data.Types
     {
       this.isNull = true;
       this.type = type;
-      mValue = DateTime.MinValue;
     }
 
     public MySqlDateTime(MySqlDbType type, DateTime val)
@@ -51,7 +48,7 @@ namespace MySql.Data.Types
 
     string IMySqlValue.MySqlTypeName
     {
-      get { return type == MySqlDbType.Date ? "DATE" : type == MySqlDbType.Timestamp ? "TIMESTAMP" : "DATETIME"; }
+      get { return type.ToString().ToUpperInvariant(); }
     }
 
     #endregion
@@ -66,7 +63,7 @@ namespace MySql.Data.Types
         packet.WriteStringNoNull("'" + v.ToString("yyyy-MM-dd HH:mm:ss.ffffff", CultureInfo.InvariantCulture) + "'");
         return;
       }
-      // the binary form: its length (11), year, month, day, hour, minute, second, microseconds
+      // length 11: year, month, day, hour, minute, second, microseconds
       packet.WriteByte(11);
       packet.WriteInteger(v.Year, 2);
       foreach (int part in new[] { v.Month, v.Day, v.Hour, v.Minute, v.Second })
@@ -79,7 +76,7 @@ namespace MySql.Data.Types
       if (nullVal) return new MySqlDateTime(type, true);
       if (length != -1)
         return new MySqlDateTime(type, DateTime.Parse(packet.ReadString(length), CultureInfo.InvariantCulture));
-      // the binary form holds 0, 4 (a date), 7 (and a time) or 11 bytes (and microseconds)
+      // length 0, 4 (a date), 7 (and a time) or 11 (and microseconds)
       int size = packet.ReadByte();
       if (size == 0)
         return new MySqlDateTime(type, DateTime.MinValue);

@@ -4,9 +4,7 @@ using MySql.Data.MySqlClient;
 
 namespace MySql.Data.Types
 {
-  /// <summary>
-  /// Value holder for DECIMAL columns, which both protocols send as text.
-  /// </summary>
+  /// <summary>Value holder for DECIMAL columns, which both protocols send as text.</summary>
   internal struct MySqlDecimal : IMySqlValue
   {
     private readonly bool isNull;
@@ -15,7 +13,6 @@ namespace MySql.Data.Types
     public MySqlDecimal(bool isNull)
     {
       this.isNull = true;
-      mValue = 0;
     }
 
     public MySqlDecimal(decimal val)
@@ -68,7 +65,7 @@ namespace MySql.Data.Types
     {
       if (nullVal) return new MySqlDecimal(true);
       string text = length == -1 ? packet.ReadLenString() : packet.ReadString(length);
-      return new MySqlDecimal(Decimal.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture));
+      return new MySqlDecimal(Decimal.Parse(text, CultureInfo.InvariantCulture));
     }
 
     void IMySqlValue.SkipValue(MySqlPacket packet)

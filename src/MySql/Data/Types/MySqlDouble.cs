@@ -4,9 +4,7 @@ using MySql.Data.MySqlClient;
 
 namespace MySql.Data.Types
 {
-  /// <summary>
-  /// Value holder for DOUBLE columns: a double-precision number plus a null flag.
-  /// </summary>
+  /// <summary>Value holder for DOUBLE columns.</summary>
   internal struct MySqlDouble : IMySqlValue
   {
     private readonly bool isNull;
@@ -15,7 +13,6 @@ namespace MySql.Data.Types
     public MySqlDouble(bool isNull)
     {
       this.isNull = true;
-      mValue = 0;
     }
 
     public MySqlDouble(double val)
@@ -59,7 +56,7 @@ namespace MySql.Data.Types
     {
       double v = Convert.ToDouble(val, CultureInfo.InvariantCulture);
       if (binary)
-        packet.Write(BitConverter.GetBytes(v));
+        packet.WriteInteger(BitConverter.DoubleToInt64Bits(v), 8);
       else
         packet.WriteStringNoNull(v.ToString("R", CultureInfo.InvariantCulture));
     }
@@ -67,13 +64,8 @@ namespace MySql.Data.Types
     IMySqlValue IMySqlValue.ReadValue(MySqlPacket packet, Int64 length, bool nullVal)
     {
       if (nullVal) return new MySqlDouble(true);
-      // Length -1 marks the binary protocol, which sends a fixed 8 bytes.
       if (length == -1)
-      {
-        byte[] buffer = new byte[8];
-        packet.Read(buffer, 0, 8);
-        return new MySqlDouble(BitConverter.ToDouble(buffer, 0));
-      }
+        return new MySqlDouble(BitConverter.Int64BitsToDouble((long)packet.ReadULong(8)));
       return new MySqlDouble(Double.Parse(packet.ReadString(length), CultureInfo.InvariantCulture));
     }
 

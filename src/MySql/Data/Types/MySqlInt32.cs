@@ -4,10 +4,7 @@ using MySql.Data.MySqlClient;
 
 namespace MySql.Data.Types
 {
-  /// <summary>
-  /// Value holder for the integer columns of four bytes or fewer (TINYINT, SMALLINT, YEAR, MEDIUMINT,
-  /// INT), signed or unsigned; the column type is carried per instance and the value reads as Int64.
-  /// </summary>
+  /// <summary>Value holder for the integer columns up to INT, signed or unsigned, read as Int64.</summary>
   internal struct MySqlInt32 : IMySqlValue
   {
     private readonly bool isNull;
@@ -20,7 +17,6 @@ namespace MySql.Data.Types
       this.isNull = true;
       this.type = type;
       this.isUnsigned = isUnsigned;
-      mValue = 0;
     }
 
     public MySqlInt32(MySqlDbType type, bool isUnsigned, long val)

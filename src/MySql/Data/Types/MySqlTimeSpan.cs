@@ -4,9 +4,7 @@ using MySql.Data.MySqlClient;
 
 namespace MySql.Data.Types
 {
-  /// <summary>
-  /// Value holder for TIME columns: a signed span of up to 838 hours plus a null flag.
-  /// </summary>
+  /// <summary>Value holder for TIME columns, signed and past 24 hours.</summary>
   internal struct MySqlTimeSpan : IMySqlValue
   {
     private readonly bool isNull;
@@ -15,7 +13,6 @@ namespace MySql.Data.Types
     public MySqlTimeSpan(bool isNull)
     {
       this.isNull = true;
-      mValue = TimeSpan.Zero;
     }
 
     public MySqlTimeSpan(TimeSpan val)
@@ -59,20 +56,18 @@ namespace MySql.Data.Types
     {
       TimeSpan v = (TimeSpan)val;
       TimeSpan abs = v.Duration();
-      long micro = abs.Ticks % TimeSpan.TicksPerSecond / 10;
       if (!binary)
       {
-        packet.WriteStringNoNull(string.Format(CultureInfo.InvariantCulture, "'{0}{1}:{2:00}:{3:00}.{4:000000}'",
-          v < TimeSpan.Zero ? "-" : "", (long)abs.TotalHours, abs.Minutes, abs.Seconds, micro));
+        packet.WriteStringNoNull((v < TimeSpan.Zero ? "'-" : "'") + (long)abs.TotalHours + abs.ToString("\\:mm\\:ss\\.ffffff\\'", CultureInfo.InvariantCulture));
         return;
       }
-      // the binary form: its length (12), the sign, days, hours, minutes, seconds, microseconds
+      // length 12: sign, days, hours, minutes, seconds, microseconds
       packet.WriteByte(12);
       packet.WriteByte((byte)(v < TimeSpan.Zero ? 1 : 0));
       packet.WriteInteger(abs.Days, 4);
       foreach (int part in new[] { abs.Hours, abs.Minutes, abs.Seconds })
         packet.WriteByte((byte)part);
-      packet.WriteInteger(micro, 4);
+      packet.WriteInteger(abs.Ticks % TimeSpan.TicksPerSecond / 10, 4);
     }
 
     IMySqlValue IMySqlValue.ReadValue(MySqlPacket packet, Int64 length, bool nullVal)
@@ -82,7 +77,7 @@ namespace MySql.Data.Types
       bool negative;
       if (length == -1)
       {
-        // the binary form holds 0, 8 or 12 bytes (with microseconds)
+        // length 0, 8 or 12 (with microseconds)
         int size = packet.ReadByte();
         if (size == 0)
           return new MySqlTimeSpan(TimeSpan.Zero);
@@ -95,10 +90,9 @@ namespace MySql.Data.Types
       {
         // [-]hhh:mm:ss[.ffffff]
         string text = packet.ReadString(length);
-        negative = text.StartsWith("-");
-        string[] parts = text.TrimStart('-').Split(':');
-        v = new TimeSpan(int.Parse(parts[0], CultureInfo.InvariantCulture), int.Parse(parts[1], CultureInfo.InvariantCulture), 0)
-          + TimeSpan.FromTicks((long)(Decimal.Parse(parts[2], CultureInfo.InvariantCulture) * TimeSpan.TicksPerSecond));
+        negative = text[0] == '-';
+        int colon = text.IndexOf(':');
+        v = TimeSpan.FromHours(Math.Abs(int.Parse(text.Substring(0, colon), CultureInfo.InvariantCulture))) + TimeSpan.Parse("0" + text.Substring(colon), CultureInfo.InvariantCulture);
       }
       return new MySqlTimeSpan(negative ? v.Negate() : v);
     }
