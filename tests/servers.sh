@@ -39,7 +39,7 @@ SQL
 # the X protocol stand-in, on 33060
 if ! (exec 3<>/dev/tcp/127.0.0.1/33060) 2>/dev/null; then
   dotnet build "$here/../stubs/XServer" -c Release -o /tmp/xserver -v q >/dev/null
-  (dotnet /tmp/xserver/XServer.dll >/tmp/xserver.log 2>&1 &)
+  (dotnet /tmp/xserver/XServer.dll 33060 "server=127.0.0.1;port=3306" $certs/server.pem $certs/server.key >/tmp/xserver.log 2>&1 &)
   for i in $(seq 60); do (exec 3<>/dev/tcp/127.0.0.1/33060) 2>/dev/null && break; sleep 0.5; done
 fi
 # a named pipe on Linux is the Unix socket /tmp/CoreFxPipe_<name>

@@ -1,15 +1,19 @@
 // Stand-in for a MySQL server's X plugin, which nothing on this machine provides: it listens on
 // 127.0.0.1:33060 (or the port given first), speaks the X protocol messages of src/Mysqlx/Protos, and does
-// the work on the MariaDB named by the second argument (by default the one tests/servers.sh starts).
+// the work on the MariaDB named by the second argument (by default the one tests/servers.sh starts). With a
+// certificate and its key (PEM files, the third and fourth arguments) it switches a connection to TLS when asked.
 using System;
 using System.Buffers.Binary;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using Google.Protobuf;
 using Mysqlx;
+using Mysqlx.Connection;
 using Mysqlx.Datatypes;
 using Mysqlx.Notice;
 using Mysqlx.Resultset;
@@ -19,12 +23,13 @@ using MySqlConnector;
 
 int port = args.Length > 0 ? int.Parse(args[0]) : 33060;
 string mariadb = args.Length > 1 ? args[1] : "server=127.0.0.1;port=3306";
+X509Certificate2 certificate = args.Length > 3 ? X509Certificate2.CreateFromPemFile(args[2], args[3]) : null;
 var listener = new TcpListener(IPAddress.Loopback, port);
 listener.Start();
 while (true)
 {
   TcpClient client = await listener.AcceptTcpClientAsync();
-  _ = Task.Run(() => new XSession(client, mariadb).Serve());
+  _ = Task.Run(() => new XSession(client, mariadb, certificate).Serve());
 }
 
 /// <summary>
@@ -33,14 +38,16 @@ while (true)
 partial class XSession
 {
   private readonly TcpClient client;
-  private readonly Stream stream;
   private readonly string mariadb;
+  private readonly X509Certificate2 certificate;
+  private Stream stream;
   private MySqlConnection db;
 
-  public XSession(TcpClient client, string mariadb)
+  public XSession(TcpClient client, string mariadb, X509Certificate2 certificate)
   {
     this.client = client;
     this.mariadb = mariadb;
+    this.certificate = certificate;
     stream = client.GetStream();
   }
 
@@ -88,6 +95,16 @@ partial class XSession
         db = new MySqlConnection(settings.ConnectionString);
         db.Open();
         Send(ServerMessages.Types.Type.SessAuthenticateOk, new AuthenticateOk());
+        break;
+      case ClientMessages.Types.Type.ConCapabilitiesSet:
+        // tls: Ok, then the handshake on the same connection
+        if (certificate == null)
+          throw new InvalidOperationException("Capability 'tls' is not supported: the server has no certificate");
+        Send(ServerMessages.Types.Type.Ok, new Ok());
+        var tls = new SslStream(stream);
+        tls.AuthenticateAsServer(certificate);
+        Console.WriteLine($"TLS {tls.SslProtocol} {tls.NegotiatedCipherSuite}");
+        stream = tls;
         break;
       case ClientMessages.Types.Type.SessReset:
         db.ResetConnectionAsync().GetAwaiter().GetResult();

@@ -8,7 +8,7 @@ namespace MySql.Data.Tests
   // certificates from tests/servers.sh
   public class TlsAndCompressionTests
   {
-    private const string Certs = "/tmp/mysqlcerts/";
+    internal const string Certs = "/tmp/mysqlcerts/";
     private const string Server = "server=127.0.0.1;user id=test;password=test;";
 
     private static string Status(MySqlConnection connection, string name)

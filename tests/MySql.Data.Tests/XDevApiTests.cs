@@ -34,6 +34,16 @@ namespace MySql.Data.Tests
     }
 
     [Fact]
+    public void OpensTlsSessionsThatVerifyTheServer()
+    {
+      const string verifyCA = Uri + "?ssl-mode=VerifyCA&sslca=" + TlsAndCompressionTests.Certs;
+      foreach (string uri in new[] { Uri + "?ssl-mode=Required", verifyCA + "ca.pem" })
+        using (Session session = MySQLX.GetSession(uri))
+          Assert.Equal("test@localhost", Scalar(session, "SELECT USER()"));
+      Assert.Throws<MySqlException>(() => MySQLX.GetSession(verifyCA + "other-ca.pem"));
+    }
+
+    [Fact]
     public void RunsSqlWithBoundValues()
     {
       using Session session = MySQLX.GetSession(Uri);

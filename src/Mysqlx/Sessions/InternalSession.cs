@@ -7,6 +7,7 @@ using System.Text;
 using System.Transactions;
 using Google.Protobuf;
 using Mysqlx;
+using Mysqlx.Connection;
 using Mysqlx.Datatypes;
 using Mysqlx.Session;
 using Mysqlx.Sql;
@@ -89,14 +90,26 @@ namespace MySqlX.Sessions
       }
       StreamCreator.SetKeepAlive(client.Client, settings.Keepalive);
       stream = client.GetStream();
-      Protocol = new XProtocol(stream);
-      Protocol.Send(ClientMessages.Types.Type.SessAuthenticateStart, new AuthenticateStart
-      {
-        MechName = "PLAIN",
-        AuthData = ByteString.CopyFrom(PlainAuthentication.GetAuthData(settings.InitialCatalog, settings.UserID, settings.Password))
-      });
       try
       {
+        // TLS, when asked for, starts before authentication, once the server agrees to it
+        if (settings.SslMode != MySqlSslMode.None)
+        {
+          var plain = new XProtocol(stream);
+          plain.Send(ClientMessages.Types.Type.ConCapabilitiesSet, new CapabilitiesSet
+          {
+            Capabilities = { new Capability { Name = "tls", Value = new Any { Scalar = XProtocolEncoder.EncodeScalar(true) } } }
+          });
+          plain.Read(ServerMessages.Types.Type.Ok, Ok.Parser);
+          new Ssl(settings.Server, settings.SslMode, settings.CertificateFile, settings.CertificateStoreLocation, settings.CertificatePassword,
+            settings.CertificateThumbprint, settings.SslCa, settings.SslCert, settings.SslKey).StartSSL(ref stream, Encoding, settings.ConnectionString);
+        }
+        Protocol = new XProtocol(stream);
+        Protocol.Send(ClientMessages.Types.Type.SessAuthenticateStart, new AuthenticateStart
+        {
+          MechName = "PLAIN",
+          AuthData = ByteString.CopyFrom(PlainAuthentication.GetAuthData(settings.InitialCatalog, settings.UserID, settings.Password))
+        });
         Protocol.Read(ServerMessages.Types.Type.SessAuthenticateOk, AuthenticateOk.Parser);
       }
       catch
