@@ -23,7 +23,6 @@ partial class XSession
   partial void HandleCrud(ClientMessages.Types.Type type, byte[] payload)
   {
     var command = new MySqlCommand { Connection = db };
-    string[] ids = null;
     switch (type)
     {
       case ClientMessages.Types.Type.CrudFind:
@@ -32,17 +31,16 @@ partial class XSession
         string columns = document ? "doc" : find.Projection.Count == 0 ? "*" :
           string.Join(", ", find.Projection.Select(p => Sql(p.Source, command, find.Args, false) + (p.Alias.Length > 0 ? " AS " + Quote(p.Alias) : "")));
         command.CommandText = $"SELECT {columns} FROM {Table(find.Collection)}" + Where(find.Criteria, command, find.Args, document)
-          + (find.Order.Count == 0 ? "" : " ORDER BY " + string.Join(", ", find.Order.Select(o =>
-            Sql(o.Expr, command, find.Args, document) + (o.Direction == Order.Types.Direction.Desc ? " DESC" : ""))))
           + Limit(find.Limit);
         break;
       case ClientMessages.Types.Type.CrudInsert:
         var insert = Insert.Parser.ParseFrom(payload);
         if (insert.DataModel == DataModel.Document)
         {
-          // a document without _id is given one, which the result reports
+          // a document without _id is given one
           var documents = insert.Row.Select(row => JsonNode.Parse(row.Field[0].Literal.VOctets.Value.ToStringUtf8())).ToList();
-          ids = documents.Where(d => d["_id"] == null).Select(d => (string)(d["_id"] = Guid.NewGuid().ToString("N"))).ToArray();
+          foreach (JsonNode d in documents.Where(d => d["_id"] == null))
+            d["_id"] = Guid.NewGuid().ToString("N");
           command.CommandText = $"INSERT INTO {Table(insert.Collection)} (doc) VALUES " +
             string.Join(", ", documents.Select(d => "(" + Param(command, d.ToJsonString()) + ")"));
         }
@@ -65,7 +63,7 @@ partial class XSession
           Where(delete.Criteria, command, delete.Args, delete.DataModel == DataModel.Document) + Limit(delete.Limit);
         break;
     }
-    SendResults(command, ids);
+    SendResults(command);
   }
 
   private static string Limit(Mysqlx.Crud.Limit limit) => limit == null ? "" : " LIMIT " + limit.RowCount;
@@ -103,14 +101,20 @@ partial class XSession
       case Expr.Types.Type.Ident:
         if (!document)
           return Quote(expr.Identifier.Name);
-        return Path(expr.Identifier) == "$._id" ? "_id" : "JSON_VALUE(doc, " + Param(command, Path(expr.Identifier)) + ")";
+        return "JSON_VALUE(doc, " + Param(command, Path(expr.Identifier)) + ")";
       case Expr.Types.Type.FuncCall:
         if (!Regex.IsMatch(expr.FunctionCall.Name.Name, "^[A-Za-z_][A-Za-z0-9_]*$"))
           throw new NotSupportedException("Not a function name: " + expr.FunctionCall.Name.Name);
         return expr.FunctionCall.Name.Name + "(" + string.Join(", ", expr.FunctionCall.Param.Select(Inner)) + ")";
       case Expr.Types.Type.Operator:
         var op = expr.Operator;
-        var param = op.Param.Select(Inner).ToList();
+        if (op.Name == "*" && op.Param.Count == 0)
+          return "*";
+        // a document's value meets a number only where it is a JSON number, so that no text is converted (which
+        // strict mode refuses in UPDATE and DELETE)
+        bool numeric = document && op.Param.Any(p => IsNumber(p.Type == Expr.Types.Type.Placeholder ? args[(int)p.Position] : p.Literal));
+        var param = op.Param.Select(p => !numeric || p.Type != Expr.Types.Type.Ident ? Inner(p) :
+          "IF(JSON_TYPE(JSON_EXTRACT(doc, " + Param(command, Path(p.Identifier)) + ")) IN ('INTEGER', 'DOUBLE'), " + Inner(p) + ", NULL)").ToList();
         if (op.Name == "in" || op.Name == "not_in")
           return $"({param[0]} {(op.Name == "in" ? "IN" : "NOT IN")} ({string.Join(", ", param.Skip(1))}))";
         if (op.Name == "not")
@@ -123,6 +127,9 @@ partial class XSession
     }
     throw new NotSupportedException("Expression not supported here: " + expr.Type);
   }
+
+  private static bool IsNumber(Scalar value) => value != null && value.Type is Scalar.Types.Type.VSint or Scalar.Types.Type.VUint
+    or Scalar.Types.Type.VDouble or Scalar.Types.Type.VFloat;
 
   // the commands of namespace mysqlx; arguments are the schema, then the collection and the rest
   private void Admin(StmtExecute statement)
@@ -139,8 +146,8 @@ partial class XSession
         command.CommandText = $"DROP TABLE IF EXISTS {table}";
         break;
       case "list_objects":
-        // a collection is a table whose columns are doc and _id
-        command.CommandText = "SELECT t.TABLE_NAME AS name, IF(t.TABLE_TYPE = 'VIEW', 'VIEW', IF(COUNT(*) = 2 AND SUM(c.COLUMN_NAME IN ('doc', '_id')) = 2, " +
+        // a collection is a table with the columns doc and _id (and those its indexes add)
+        command.CommandText = "SELECT t.TABLE_NAME AS name, IF(t.TABLE_TYPE = 'VIEW', 'VIEW', IF(SUM(c.COLUMN_NAME IN ('doc', '_id')) = 2, " +
           "'COLLECTION', 'TABLE')) AS type FROM information_schema.TABLES t JOIN information_schema.COLUMNS c " +
           "ON c.TABLE_SCHEMA = t.TABLE_SCHEMA AND c.TABLE_NAME = t.TABLE_NAME WHERE t.TABLE_SCHEMA = ? GROUP BY t.TABLE_NAME, t.TABLE_TYPE";
         Param(command, args[0]);

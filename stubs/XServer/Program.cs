@@ -91,7 +91,7 @@ partial class XSession
       case ClientMessages.Types.Type.SessAuthenticateStart:
         // PLAIN: schema, user and password, which MariaDB checks by logging in
         string[] parts = AuthenticateStart.Parser.ParseFrom(payload).AuthData.ToStringUtf8().Split('\0');
-        var settings = new MySqlConnectionStringBuilder(mariadb) { Database = parts[0], UserID = parts[1], Password = parts[2], AllowUserVariables = true };
+        var settings = new MySqlConnectionStringBuilder(mariadb) { Database = parts[0], UserID = parts[1], Password = parts[2], AllowUserVariables = true, UseAffectedRows = true };
         db = new MySqlConnection(settings.ConnectionString);
         db.Open();
         Send(ServerMessages.Types.Type.SessAuthenticateOk, new AuthenticateOk());
@@ -143,7 +143,7 @@ partial class XSession
   };
 
   // each result set (column metadata, rows, a done marker), the counts as notices, then the statement's end
-  private void SendResults(MySqlCommand command, string[] generatedIds = null)
+  private void SendResults(MySqlCommand command)
   {
     int sets = 0, affected;
     using (MySqlDataReader reader = command.ExecuteReader())
@@ -171,20 +171,14 @@ partial class XSession
       Notice(SessionStateChanged.Types.Parameter.RowsAffected, (ulong)affected);
     if (command.LastInsertedId > 0)
       Notice(SessionStateChanged.Types.Parameter.GeneratedInsertId, (ulong)command.LastInsertedId);
-    if (generatedIds?.Length > 0)
-      Notice(SessionStateChanged.Types.Parameter.GeneratedDocumentIds, generatedIds.Select(id =>
-        new Scalar { Type = Scalar.Types.Type.VOctets, VOctets = new Scalar.Types.Octets { Value = ByteString.CopyFromUtf8(id) } }).ToArray());
     Send(ServerMessages.Types.Type.SqlStmtExecuteOk, new StmtExecuteOk());
   }
 
-  private void Notice(SessionStateChanged.Types.Parameter parameter, params Scalar[] values)
+  private void Notice(SessionStateChanged.Types.Parameter parameter, ulong value)
   {
-    var change = new SessionStateChanged { Param = parameter, Value = { values } };
+    var change = new SessionStateChanged { Param = parameter, Value = { new Scalar { Type = Scalar.Types.Type.VUint, VUnsignedInt = value } } };
     Send(ServerMessages.Types.Type.Notice, new Frame { Type = Frame.Types.Type.SessionStateChanged, Payload = change.ToByteString() });
   }
-
-  private void Notice(SessionStateChanged.Types.Parameter parameter, ulong value) =>
-    Notice(parameter, new Scalar { Type = Scalar.Types.Type.VUint, VUnsignedInt = value });
 
   private ColumnMetaData.Types.FieldType SendColumn(MySqlDbColumn column)
   {

@@ -37,10 +37,10 @@ namespace MySql.Data.Tests
       Collection people = Fresh(session, "c_find");
       var doc = new DbDoc("{\"name\": \"carol\", \"age\": 41}");
       Result added = people.Add("{\"_id\": \"a1\", \"name\": \"alice\", \"age\": 30, \"tags\": [\"x\", \"y\"]}",
-        new { name = "bob", age = 25, address = new { city = "Oslo" } }, doc).Execute();
-      Assert.Equal(3, added.DocumentsAffected);
-      Assert.Equal(2, added.GeneratedIds.Count);
-      Assert.Equal(3, people.Count());
+        new { name = "bob", age = 25, address = new { city = "Oslo" }, inner = new DbDoc("{\"a\": 1}") }, doc, new Pet { name = "d_n" }).Execute();
+      Assert.Equal(4, added.DocumentsAffected);
+      Assert.Equal(4, people.Count());
+      Assert.Equal(new[] { "bob", "d_n" }, people.Find("inner.a = 1 or name like 'd\\_%'").Execute().FetchAll().Select(d => d["name"].Value).OrderBy(n => n));
 
       Result found = people.Find("age > :min and address.city like :city or $.tags[1] = 'y'").Bind("min", 20).Bind("CITY", "Os%").Execute();
       Assert.Equal(new[] { "alice", "bob" }, found.FetchAll().Select(d => d["name"].Value).OrderBy(n => n));
@@ -48,6 +48,11 @@ namespace MySql.Data.Tests
       var limited = people.Find("age in (25, 30, 41)");
       limited.Limit = 2;
       Assert.Equal(2, limited.Execute().FetchAll().Count);
+    }
+
+    public class Pet
+    {
+      public string name { get; set; }
     }
 
     [Fact]
@@ -70,6 +75,10 @@ namespace MySql.Data.Tests
       Assert.Equal(1, c.RemoveOne("4").DocumentsAffected);
       Assert.Equal(2, c.Remove("n > 5").Execute().DocumentsAffected);
       Assert.Equal(1, c.Count());
+      // a number compared beside text; an update that changes nothing counts no rows
+      c.Add(new { _id = "x" }, new { _id = 8 }).Execute();
+      Assert.Equal(1, c.Modify("_id = 8").Set("n", 9).Execute().DocumentsAffected);
+      Assert.Equal(0, c.Modify("_id = 8").Set("n", 9).Execute().DocumentsAffected);
     }
 
     [Fact]
@@ -78,6 +87,7 @@ namespace MySql.Data.Tests
       using Session session = MySQLX.GetSession(XDevApiTests.Uri);
       Collection c = Fresh(session, "c_index");
       c.CreateIndex("by_age", new { fields = new[] { new { field = "$.age", type = "INT" } } });
+      Assert.True(c.ExistsInDatabase());
       c.Add(new { age = 7 }).Execute();
       Assert.Equal("by_age", Scalar(session, "SELECT INDEX_NAME FROM information_schema.STATISTICS WHERE TABLE_NAME = 'c_index' AND INDEX_NAME = 'by_age' LIMIT 1"));
       c.DropIndex("by_age");

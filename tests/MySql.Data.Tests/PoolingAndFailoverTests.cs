@@ -17,7 +17,7 @@ namespace MySql.Data.Tests
       Session first = client.GetSession(), second = client.GetSession();
       first.SQL("SET @kept = 1").Execute();
       Assert.Throws<TimeoutException>(() => client.GetSession());
-      first.Close();
+      first.Dispose();
       Session third = client.GetSession();
       Assert.Same(first, third);
       Assert.Null(third.SQL("SELECT @kept").Execute().FetchOne()[0]);

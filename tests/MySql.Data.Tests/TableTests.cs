@@ -27,7 +27,7 @@ namespace MySql.Data.Tests
       Assert.Equal((3L, 1L), (inserted.RecordsAffected, inserted.AutoIncrementValue));
       Assert.Equal(3, people.Count());
 
-      RowResult rows = people.Select("name as who", "age + 1").Where("age > :min").Bind("min", 26).OrderBy("age desc").Limit(1).Execute();
+      RowResult rows = people.Select("name as who", "age + 1").Where("age > :min").Bind("min", 40).Execute();
       Assert.Equal("who", rows.ColumnNames[0]);
       Row row = rows.FetchOne();
       Assert.Equal(("cy", 42L), (row["who"], row[1]));
@@ -36,6 +36,7 @@ namespace MySql.Data.Tests
       Assert.Equal(1, people.Update().Set("age", 50).Where("name = :n").Bind("n", "ben").Execute().RecordsAffected);
       Assert.Equal(2, people.Delete().Where("age >= 41").Execute().RecordsAffected);
       Assert.Equal("ann", people.Select("name").Execute().FetchOne()[0]);
+      Assert.Equal(1L, people.Select("count(*) as c").Execute().FetchOne()["c"]);
     }
 
     [Fact]

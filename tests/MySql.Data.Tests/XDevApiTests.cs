@@ -19,14 +19,15 @@ namespace MySql.Data.Tests
     {
       using (Session session = MySQLX.GetSession(Uri))
       {
+        session.SQL("CREATE USER IF NOT EXISTS 'x_semi'@'localhost' IDENTIFIED BY 'a;b=c'").Execute();
         Assert.Equal("test", session.DefaultSchema.Name);
         Assert.Equal("test", Scalar(session, "SELECT DATABASE()"));
       }
       foreach (object data in new object[] { "server=127.0.0.1;port=33060;user id=test;password=test",
-        new { server = "127.0.0.1", port = 33060, user = "test", password = "test" } })
+        new { server = "127.0.0.1", port = 33060, user = "x_semi", password = "a;b=c" } })
       {
         Session session = MySQLX.GetSession(data);
-        Assert.Equal("test@localhost", Scalar(session, "SELECT USER()"));
+        Assert.EndsWith("@localhost", (string)Scalar(session, "SELECT USER()"));
         session.Close();
         Assert.ThrowsAny<Exception>(() => Scalar(session, "SELECT 1"));
       }
@@ -75,6 +76,7 @@ namespace MySql.Data.Tests
       Assert.True(session.CreateSchema("x_schema").ExistsInDatabase);
       Schema schema = session.GetSchema("x_schema");
       Assert.True(schema.ExistsInDatabase);
+      Assert.False(session.GetSchema("X_SCHEMA").ExistsInDatabase);
       Assert.Equal("x_schema", schema.Name);
       Assert.Contains(session.GetSchemas(), s => s.Name == "x_schema");
       session.DropSchema("x_schema");

@@ -34,7 +34,6 @@ namespace MySqlX.Protocol
     // what the notices of the last statement told
     public ulong RowsAffected { get; private set; }
     public ulong LastInsertId { get; private set; }
-    public List<string> GeneratedIds { get; } = new List<string>();
 
     public bool HasResult { get; private set; }
 
@@ -50,7 +49,6 @@ namespace MySqlX.Protocol
       stream.Write(payload, 0, payload.Length);
       stream.Flush();
       RowsAffected = LastInsertId = 0;
-      GeneratedIds.Clear();
       LastActive = DateTime.Now;
     }
 
@@ -101,9 +99,6 @@ namespace MySqlX.Protocol
         RowsAffected = change.Value[0].VUnsignedInt;
       else if (change.Param == SessionStateChanged.Types.Parameter.GeneratedInsertId)
         LastInsertId = change.Value[0].VUnsignedInt;
-      else
-        foreach (Scalar id in change.Value)
-          GeneratedIds.Add(id.VOctets.Value.ToStringUtf8());
     }
   }
 

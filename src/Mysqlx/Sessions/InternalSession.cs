@@ -232,11 +232,11 @@ namespace MySqlX.Sessions
     public static string BuildCreateSchema(string schema) => "CREATE SCHEMA " + Quote(schema);
     public static string BuildDropSchema(string schema) => "DROP SCHEMA IF EXISTS " + Quote(schema);
 
-    // one row for the name bound: the name, then 1 when the schema exists, as an unsigned number of at
-    // most three digits, which decodes to a byte
+    // one row for the name bound: the name, then 1 when the schema exists (its name in the same case), as an
+    // unsigned number of at most three digits, which decodes to a byte
     public static string BuildListSchema() =>
       "SELECT p.name, CAST(1 AS UNSIGNED) * (s.SCHEMA_NAME IS NOT NULL) FROM (SELECT ? AS name) p " +
-      "LEFT JOIN information_schema.SCHEMATA s ON s.SCHEMA_NAME = p.name";
+      "LEFT JOIN information_schema.SCHEMATA s ON s.SCHEMA_NAME = BINARY p.name";
 
     // each schema's name, then the binary flag 1
     public static string BuildGetSchemas() => "SELECT SCHEMA_NAME, x'01' FROM information_schema.SCHEMATA";

@@ -642,13 +642,15 @@ namespace MySqlX.XDevAPI
     /// <param name="disposing"></param>
     protected virtual void Dispose(bool disposing)
     {
-      // Clearing the field makes later calls skip the internal session, but the client is disposed
-      // on every call.
+      // A pooled session goes back to its client, as Close hands it; the client is closed by its own
+      // Close or Dispose. Clearing the field makes later calls skip the internal session.
+      if (_client?.PoolingOptions != null)
+      {
+        Close();
+        return;
+      }
       if (_internalSession != null)
         _internalSession.Dispose();
-
-      if (_client != null)
-        _client.Dispose();
 
       _internalSession = null;
     }

@@ -195,7 +195,8 @@ namespace MySqlX.Protocol.X
       if (token[0] == '\'' || token[0] == '"')
       {
         index++;
-        return Literal(System.Text.RegularExpressions.Regex.Unescape(token.Substring(1, token.Length - 2)));
+        // a backslash keeps the character after it, as in SQL, where \_ and \% stay for LIKE
+        return Literal(System.Text.RegularExpressions.Regex.Replace(token.Substring(1, token.Length - 2), @"\\([^_%])", "$1"));
       }
       foreach (var (word, value) in new[] { ("true", (object)true), ("false", false), ("null", null) })
         if (Take(word))
@@ -207,7 +208,13 @@ namespace MySqlX.Protocol.X
       if (isWord && Take("("))
       {
         var call = new FunctionCall { Name = new Identifier { Name = token } };
-        if (!Take(")"))
+        // a lone *, as in count(*)
+        if (Take("*"))
+        {
+          call.Param.Add(Operator("*"));
+          Expect(")");
+        }
+        else if (!Take(")"))
         {
           do
             call.Param.Add(Or());

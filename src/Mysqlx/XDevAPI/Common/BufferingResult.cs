@@ -29,8 +29,6 @@ namespace MySqlX.XDevAPI.Common
 
     public long AutoIncrementValue { get; private set; }
 
-    internal IReadOnlyList<string> GeneratedIds { get; private set; }
-
     // reads each result set, then the statement's end; dumping keeps binary values as their bytes
     internal void Load(XInternalSession session, bool dumping)
     {
@@ -52,7 +50,6 @@ namespace MySqlX.XDevAPI.Common
       protocol.Read(ServerMessages.Types.Type.SqlStmtExecuteOk, StmtExecuteOk.Parser);
       RecordsAffected = (long)protocol.RowsAffected;
       AutoIncrementValue = (long)protocol.LastInsertId;
-      GeneratedIds = protocol.GeneratedIds.ToArray();
       NextResultSet();
     }
 

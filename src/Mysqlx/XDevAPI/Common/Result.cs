@@ -4,7 +4,7 @@ using MySqlX.Protocol;
 namespace MySqlX.XDevAPI.Common
 {
   /// <summary>
-  /// The documents a statement read, or the count of those it changed and the ids it gave new ones.
+  /// The documents a statement read, or the count of those it changed.
   /// </summary>
   public class Result : BufferingResult<DbDoc>, IDisposable
   {
@@ -16,8 +16,6 @@ namespace MySqlX.XDevAPI.Common
 
     // what a find matched, otherwise what the statement changed
     public long DocumentsAffected => _driver.Metadata.Length > 0 ? _data.Count : RecordsAffected;
-
-    public new System.Collections.Generic.IReadOnlyList<string> GeneratedIds => base.GeneratedIds;
 
     // the whole result was read when the statement ran
     public void Dispose() { }

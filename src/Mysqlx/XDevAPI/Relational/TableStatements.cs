@@ -14,33 +14,10 @@ namespace MySqlX.XDevAPI.Relational
   public class TableSelectStatement : FilterableStatement<TableSelectStatement, RowResult>
   {
     private readonly string[] columns;
-    private readonly List<Order> order = new List<Order>();
-    private long limit;
 
     internal TableSelectStatement(Table table, string[] columns) : base(table)
     {
       this.columns = columns;
-    }
-
-    // "expression [asc|desc]"
-    public TableSelectStatement OrderBy(params string[] sortFields)
-    {
-      foreach (string field in sortFields)
-      {
-        Match m = Regex.Match(field, @"^(.*?)(\s+(asc|desc))?\s*$", RegexOptions.IgnoreCase);
-        order.Add(new Order
-        {
-          Expr = new ExprParser(m.Groups[1].Value, false).Parse(),
-          Direction = m.Groups[3].Value.ToLowerInvariant() == "desc" ? Order.Types.Direction.Desc : Order.Types.Direction.Asc
-        });
-      }
-      return this;
-    }
-
-    public TableSelectStatement Limit(long rows)
-    {
-      limit = rows;
-      return this;
     }
 
     // a column, or an expression, with an alias after "as"
@@ -55,11 +32,9 @@ namespace MySqlX.XDevAPI.Relational
 
     public override RowResult Execute()
     {
-      var find = new Find { Collection = Collection, DataModel = DataModel, Order = { order } };
+      var find = new Find { Collection = Collection, DataModel = DataModel };
       find.Projection.AddRange(columns.Select(ParseProjection));
       find.Criteria = Criteria(find.Args);
-      if (limit > 0)
-        find.Limit = new Mysqlx.Crud.Limit { RowCount = (ulong)limit };
       session.XSession.Protocol.Send(ClientMessages.Types.Type.CrudFind, find);
       var result = new RowResult();
       result.Load(session.XSession, false);
