@@ -1,6 +1,8 @@
 using System;
 using System.Data;
 using System.Globalization;
+using System.Reflection;
+using System.Text;
 using MySql.Data.MySqlClient;
 using Xunit;
 
@@ -130,6 +132,25 @@ namespace MySql.Data.Tests
       Assert.Equal(1L, Scalar(connection, "SELECT 1"));
       connection.Close();
       Assert.False(connection.Ping());
+    }
+
+    [Fact]
+    public void ResetsTheSessionAndReadsOkStatus()
+    {
+      using var connection = Open();
+      var native = (NativeDriver)typeof(Driver).GetField("handler", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(connection.driver);
+      Assert.Equal(ClientFlags.FOUND_ROWS, native.Flags & ClientFlags.FOUND_ROWS);
+      Scalar(connection, "SET @v = 1");
+      native.Reset();
+      Assert.Equal(DBNull.Value, Scalar(connection, "SELECT @v"));
+      var begin = new MySqlPacket(Encoding.UTF8);
+      begin.WriteByte(0x03);
+      begin.WriteStringNoNull("BEGIN");
+      native.SendQuery(begin);
+      int affected = -1;
+      long insertedId = -1;
+      Assert.Equal(0, native.GetResult(ref affected, ref insertedId));
+      Assert.Equal(ServerStatusFlags.InTransaction, native.ServerStatus & ServerStatusFlags.InTransaction);
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using System.IO;
 using System.Text;
 using MySql.Data.Common;
 using MySql.Data.MySqlClient;
+using MySql.Data.Types;
 using Xunit;
 
 namespace MySql.Data.Tests
@@ -39,6 +40,22 @@ namespace MySql.Data.Tests
       var read = new MySqlPacket(Encoding.UTF8, packet.ToArray());
       Assert.Equal(value, read.ReadFieldLength());
       Assert.Equal(-1, new MySqlPacket(Encoding.UTF8, new byte[] { 0xfb }).ReadFieldLength());
+    }
+
+    [Fact]
+    public void SchemaInfoMapsUnsignedTypes()
+    {
+      var bigints = new MySqlSchemaCollection();
+      bigints.Rows.Add(new MySqlSchemaRow { ["INTERVAL_TYPE"] = "bigint", ["COLUMN_TYPE"] = "bigint(20) unsigned" });
+      MySqlInt64.SetDSInfo(bigints);
+      Assert.Equal((typeof(ulong), (object)0UL), (bigints.Rows[0]["INTERVAL_TYPE"], bigints.Rows[0]["INTERVAL_MIN_VALUE"]));
+
+      var floats = new MySqlSchemaCollection();
+      floats.Rows.Add(new MySqlSchemaRow { ["data_type"] = "float unsigned" });
+      floats.Rows.Add(new MySqlSchemaRow { ["data_type"] = "int" });
+      MySqlSingle.SetDSInfo(floats);
+      Assert.Equal(typeof(float), floats.Rows[0]["data_type"]);
+      Assert.Equal("int", floats.Rows[1]["data_type"]);
     }
 
     [Fact]

@@ -35,7 +35,8 @@ namespace MySql.Data.MySqlClient
 		{
             // Requires CurrentTransaction to be set; an existing entry with the same key is
             // overwritten.
-            driversInUse[driver.CurrentTransaction.GetHashCode()] = driver;
+            lock (driversInUse)
+                driversInUse[driver.CurrentTransaction.GetHashCode()] = driver;
 		}
 
 		/// <summary>
@@ -43,7 +44,8 @@ namespace MySql.Data.MySqlClient
 		/// </summary>
 		public static void RemoveDriverInTransaction(Transaction transaction)
 		{
-            driversInUse.Remove(transaction.GetHashCode());
+            lock (driversInUse)
+                driversInUse.Remove(transaction.GetHashCode());
 		}
 	}
 }

@@ -21,14 +21,15 @@ namespace MySql.Data.MySqlClient
 		}
 
 		/// <summary>
-		/// Creates a permission set containing a <see cref="MySqlSecurityPermission"/>.
+		/// Creates a permission set containing a <see cref="MySqlClientPermission"/>.
 		/// </summary>
 		/// <param name="includeReflectionPermission"><b>true</b> to include a <see cref="ReflectionPermission"/>; otherwise, <b>false</b>.</param>
 		public static PermissionSet CreatePermissionSet( bool includeReflectionPermission)
 		{
 			PermissionSet permissionSet;
-			// Starts empty, so with the flag false the returned set grants nothing.
+			// With the flag false the returned set holds only the client permission.
 			permissionSet = new PermissionSet(PermissionState.None);
+			permissionSet.AddPermission(new MySqlClientPermission(PermissionState.Unrestricted));
 
 			if (includeReflectionPermission)
 			{

@@ -230,6 +230,7 @@ namespace MySql.Data.MySqlClient
       }
       else if (Settings.SslMode > MySqlSslMode.Preferred)
         throw new MySqlException(Resources.NoServerSSLSupport);
+      SetConnectionFlags(connectionFlags);
 
       MySqlPacket authPacket = plugin.CreateAuthPacket(authMethod);
       SendPacket(authPacket);
@@ -267,7 +268,7 @@ namespace MySql.Data.MySqlClient
         stream.SequenceByte = 0;
 
         packet.Truncate(0);
-        packet.WriteByte(0x7f);
+        packet.WriteByte(0x1f);
         SendPacket(packet);
         // Read and discard the OK packet result.
         ReadPacket();
@@ -354,16 +355,16 @@ namespace MySql.Data.MySqlClient
         HandleException(ex);
         throw;
       }
-      // The first byte is both kept as serverStatus and consumed below; any value but 0 throws.
-      serverStatus = (ServerStatusFlags)packet.PeekByte();           // server status
+      // Any first byte but 0 throws.
       if (packet.ReadByte() != 0)
         throw new MySqlException(Resources.FetchReadingRows);
 
       // Length-encoded counts above int.MaxValue are truncated by the cast.
       affectedRow = (int)packet.ReadFieldLength();
       insertedId = packet.ReadFieldLength();
+      serverStatus = (ServerStatusFlags)packet.ReadInteger(2);           // server status
 
-      return (int)packet.ReadInteger(3);           // warnings
+      return (int)packet.ReadInteger(2);           // warnings
     }
 
     // Reads a result's header: its column count, or 0 for an OK packet, whose counts are returned.

@@ -106,7 +106,7 @@ namespace MySql.Data.Types
         if (((string)row["COLUMN_TYPE"]).IndexOf("unsigned") != -1)
         {
           row["INTERVAL_TYPE"] = typeof(UInt64);
-          row["INTERVAL_MIN_VALUE"] = Int64.MinValue;
+          row["INTERVAL_MIN_VALUE"] = UInt64.MinValue;
           continue;
         }
 

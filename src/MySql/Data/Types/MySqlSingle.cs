@@ -106,18 +106,16 @@ namespace MySql.Data.Types
     }
 
     /// <summary>
-    /// Every row is rewritten, with no type filter. Names containing UNSIGNED become UInt32, and
-    /// all others become Single.
+    /// Only FLOAT rows, signed or unsigned, are rewritten; both read as Single.
     /// </summary>
     internal static void SetDSInfo(MySqlSchemaCollection sc) 
     {
       foreach (MySqlSchemaRow row in sc.Rows) 
       {
         string typeName = StringUtility.ToUpperInvariant((string)row["data_type"]);
-        Type type = typeof(Single);
-        if (typeName.IndexOf("UNSIGNED") != -1) 
-          type = typeof(UInt32);
-        row["data_type"] = type;
+        if (!typeName.StartsWith("FLOAT", StringComparison.Ordinal))
+          continue;
+        row["data_type"] = typeof(Single);
       }
     }
 

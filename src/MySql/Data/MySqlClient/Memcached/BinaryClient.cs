@@ -38,7 +38,7 @@ namespace MySql.Data.MySqlClient.Memcached
 
     public override void Cas(string key, object data, TimeSpan expiration, ulong casUnique)
     {
-      SendCommand(0x80, 0x01, key, data, expiration, true);
+      SendCommand(0x80, 0x01, key, data, expiration, true, casUnique);
     }
 
     public override void Decrement(string key, int amount)
@@ -83,9 +83,9 @@ namespace MySql.Data.MySqlClient.Memcached
       SendCommand(0x80, 0x01, key, data, expiration, true);
     }
 
-    private void SendCommand(byte magic, byte opcode, string key, object data, TimeSpan expiration, bool hasExtra)
+    private void SendCommand(byte magic, byte opcode, string key, object data, TimeSpan expiration, bool hasExtra, ulong casUnique = 0)
     {
-      byte[] send = EncodeRequest(magic, opcode, key, data, expiration, hasExtra);
+      byte[] send = EncodeRequest(magic, opcode, key, data, expiration, hasExtra, casUnique);
       socket.Send(send);
       //
       byte[] response = GetResponse();
@@ -157,7 +157,7 @@ namespace MySql.Data.MySqlClient.Memcached
         throw new MemcachedException("Operation was not successful");
     }
 
-    private byte[] EncodeRequest(byte magic, byte opcode, string key, object data, TimeSpan expiration, bool hasExtra)
+    private byte[] EncodeRequest(byte magic, byte opcode, string key, object data, TimeSpan expiration, bool hasExtra, ulong casUnique)
     {
       byte[] keyBytes = utf8.GetBytes(key);
       // Values are sent as text; Convert.ToString turns null data into an empty value.
@@ -174,6 +174,8 @@ namespace MySql.Data.MySqlClient.Memcached
       // Total body length counts extras, key and value, e.g. a 3-byte key, 8 extras bytes and a
       // 5-byte value give 16.
       NetworkByteOrder.Write(header, 8, (uint)(keyBytes.Length + extraLen + dataBytes.Length));
+      // a nonzero CAS value stores only over the item that still has it
+      NetworkByteOrder.Write(header, 16, casUnique);
       //
       if (hasExtra)
       {
