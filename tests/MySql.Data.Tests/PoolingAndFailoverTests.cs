@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Concurrent;
+using System.Linq;
 using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using MySql.Data.MySqlClient;
 using MySqlX.Failover;
 using MySqlX.XDevAPI;
@@ -18,8 +22,10 @@ namespace MySql.Data.Tests
       first.SQL("SET @kept = 1").Execute();
       Assert.Throws<TimeoutException>(() => client.GetSession());
       first.Dispose();
+      first.Dispose();
       Session third = client.GetSession();
       Assert.Same(first, third);
+      Assert.Throws<TimeoutException>(() => client.GetSession());
       Assert.Null(third.SQL("SELECT @kept").Execute().FetchOne()[0]);
       client.Close();
       Assert.True(second.InternalClosed && third.InternalClosed);
@@ -29,6 +35,19 @@ namespace MySql.Data.Tests
       Assert.NotSame(a, b);
       a.Close();
       Assert.True(a.InternalClosed);
+
+      // callers at the same time share at most maxSize sessions
+      Client busy = MySQLX.GetClient(XDevApiTests.Uri, new { pooling = new { enabled = true, maxSize = 2, queueTimeout = 10 } });
+      var sessions = new ConcurrentDictionary<Session, bool>();
+      Task.WaitAll(Enumerable.Range(0, 8).Select(_ => Task.Factory.StartNew(() =>
+      {
+        Session session = busy.GetSession();
+        sessions[session] = true;
+        Thread.Sleep(50);
+        session.Close();
+      }, TaskCreationOptions.LongRunning)).ToArray());
+      Assert.InRange(sessions.Count, 1, 2);
+      busy.Close();
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using MySql.Data.MySqlClient;
+using MySql.Data.MySqlClient.X.XDevAPI.Common;
 using MySqlX.XDevAPI;
 using MySqlX.XDevAPI.Relational;
 using Xunit;
@@ -55,6 +56,7 @@ namespace MySql.Data.Tests
 
       SqlResult result = session.SQL("SELECT * FROM x WHERE id = ?; SELECT e, t FROM x WHERE id = ?").Bind(-7, 2).Execute();
       Assert.True(result.HasData);
+      Assert.Equal((ColumnType.Double, ColumnType.Float), (result.Columns[1].Type, result.Columns[2].Type));
       Row row = result.FetchOne();
       Assert.Equal(new object[] { -7L, 2.5, 1.25f, "text", null, new DateTime(2026, 12, 14, 3, 4, 5, 6), -new TimeSpan(27, 1, 2), "a,c" },
         Enumerable.Range(0, 8).Select(i => row[i]));

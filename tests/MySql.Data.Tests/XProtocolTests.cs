@@ -28,6 +28,7 @@ namespace MySql.Data.Tests
         System.Linq.Enumerable.Select(new object[] { null, true, "it's", 2.5, 3.0, -5, 5UL }, v => ExprUnparser.ExprToString(Literal(v)))));
       Assert.Equal("((a + b) * `AND`)", ExprUnparser.ExprToString(Op("*", Op("+", Ident("a"), Ident("b")), Ident("AND"))));
       Assert.Equal("(not `a b`)", ExprUnparser.ExprToString(Op("not", Ident("a b"))));
+      Assert.Equal("(a between 1 AND 3)", ExprUnparser.ExprToString(Op("between", Ident("a"), Ident("1"), Ident("3"))));
       Assert.Equal("s.doc.`a`.[2].[*].**", ExprUnparser.ExprToString(Ident("doc", "s",
         new DocumentPathItem { Type = DocumentPathItem.Types.Type.Member, Value = "a" },
         new DocumentPathItem { Type = DocumentPathItem.Types.Type.ArrayIndex, Index = 2 },
@@ -75,6 +76,7 @@ namespace MySql.Data.Tests
       Assert.Equal("user id=u;password=p;server=h;port=33061;database=db;ssl-mode=required;sslca=ca.pem;Certificate Store Location=None;",
         data.ParseConnectionData("mysqlx://u:p@h:33061/db?ssl-mode=required&sslca=ca.pem"));
       Assert.Equal("user id=u;server=h;database=;", data.ParseConnectionData("u@h"));
+      Assert.Equal("user id=u@x;password=\"p;w\";server=h;database=;", data.ParseConnectionData("mysqlx://u%40x:p%3Bw@h"));
       Assert.Equal("server=h;user=u", data.ParseConnectionData("server=h;user=u"));
       Assert.Equal("server=h;user=u", data.Uri);
     }

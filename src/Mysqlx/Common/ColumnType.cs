@@ -10,6 +10,7 @@ namespace MySql.Data.MySqlClient.X.XDevAPI.Common
     Int,
     UInt,
     Bit,
+    Float,
     Double,
     String,
     Bytes,

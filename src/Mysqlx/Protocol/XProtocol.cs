@@ -141,6 +141,7 @@ namespace MySqlX.Protocol
         case ColumnType.Int: return new CodedInputStream(data).ReadSInt64();
         case ColumnType.UInt:
         case ColumnType.Bit: return new CodedInputStream(data).ReadUInt64();
+        case ColumnType.Float:
         case ColumnType.Double: return Decode(new FloatDecoder(data.Length == 4), data);
         case ColumnType.Set: return Decode(new SetDecoder(), data);
         case ColumnType.Datetime: return Decode(new XDateTimeDecoder(), data);

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Transactions;
 using System.Runtime.InteropServices;
@@ -319,8 +320,8 @@ namespace MySqlX.XDevAPI
     public void Close()
     {
       // A pooled session is not closed. Any active transaction is rolled back and the idle time
-      // stamped before the reset, so the pool gets a clean session. A client without pooling
-      // options leaves the session open here.
+      // stamped before the reset, so the pool gets a clean session. Without pooling options the
+      // session is closed.
       if (_client != null)
       {
         if (_client.PoolingOptions != null)
@@ -331,6 +332,8 @@ namespace MySqlX.XDevAPI
           _internalSession.Reset();
           _client.ReleaseSession(this);
         }
+        else
+          _internalSession.Close();
       }
       else
         _internalSession.Close();
@@ -434,10 +437,10 @@ namespace MySqlX.XDevAPI
 
       // Check if user exists.
       if (userInfo.Length > 0)
-        connString = $"user id={userInfo[0]};";
+        connString = Credential("user id", userInfo[0]);
       // Check if password is included.
       if (userInfo.Length > 1)
-        connString += $"password={userInfo[1]};";
+        connString += Credential("password", userInfo[1]);
       if (uri.Host != null)
         connString += $"server={(hostList.Success ? $"\"{hostList.Groups[1].Value}\"" : uri.Host)};";
       // A port of -1 means the text named no port and the scheme has no default, so no port key is
@@ -453,10 +456,10 @@ namespace MySqlX.XDevAPI
       if (uri.Query.Length > 0)
         foreach (var p in uri.Query.TrimStart(new char[] { '?' }).Split('&'))
         {
-          // Each query pair is split on '='. A pair without '=' has no second element, so indexing
-          // it throws. With ssl-mode present, "?ssl-mode=required&sslca=ca.pem" gives
+          // Each query pair is split on '='; a pair without '=' gets an empty value. With ssl-mode
+          // present, "?ssl-mode=required&sslca=ca.pem" gives
           // "ssl-mode=required;sslca=ca.pem;Certificate Store Location=None;".
-          var parameter = p.Split('=');
+          var parameter = (p + "=").Split('=');
           if (uri.Query.Contains("ssl-mode") && (parameter[0] == "sslca" || parameter[0] == "sslcrl" || parameter[0] == "sslcert" || parameter[0] == "sslkey"))
             connString += parameter[0] + "=" + parameter[1] + ";" + "Certificate Store Location=None;";
           else
@@ -471,6 +474,14 @@ namespace MySqlX.XDevAPI
         return connString;
 
       throw new FormatException("Connection data has the wrong format.");
+    }
+
+    // a URI's percent-encoded user or password, decoded and quoted where it holds ';' or quotes
+    private static string Credential(string key, string value)
+    {
+      var pair = new StringBuilder();
+      DbConnectionStringBuilder.AppendKeyValuePair(pair, key, System.Uri.UnescapeDataString(value));
+      return pair + ";";
     }
 
     private string GetConnectionOptionKeys(string connectionString)

@@ -5,6 +5,7 @@ using MySqlX.Security;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using MySqlX.XDevAPI.Relational;
 
@@ -113,27 +114,31 @@ namespace MySqlX.XDevAPI
                 if (!_idleSessions.TryDequeue(out Session session))
                 {
                     // Counts every session this pool has created, whether idle or handed out,
-                    // against MaxSize.
-                    var totalWithPending = CountActiveSessions();
-                    if (totalWithPending < _connectionOptions.Pooling.MaxSize)
+                    // against MaxSize; the count and the creation hold the lock together.
+                    int totalWithPending;
+                    lock (_allSessions)
                     {
-                        // returning new session
-                        session = CreatePooledSession();
-                        if (session != null)
+                        totalWithPending = CountActiveSessions();
+                        if (totalWithPending < _connectionOptions.Pooling.MaxSize)
                         {
-                            return session;
+                            // returning new session
+                            session = CreatePooledSession();
+                            if (session != null)
+                            {
+                                return session;
+                            }
+                            // There's an exception that was thrown. 
+                            // We need to retry to get a session.
+                            retry = true;
+                            continue;
                         }
-                        // There's an exception that was thrown. 
-                        // We need to retry to get a session.
-                        retry = true;
-                        continue;
                     }
 
                     if (totalWithPending >= _connectionOptions.Pooling.MaxSize)
                     {
                         // max limit reached
                         // wait until a session is available for the remaining time
-                        _waitingCount++;
+                        Interlocked.Increment(ref _waitingCount);
                         // QueueTimeout is in seconds and WaitOne takes milliseconds, so 5 becomes
                         // 5000.
                         var timeToWait = _connectionOptions.Pooling.QueueTimeout * 1000;
@@ -164,7 +169,7 @@ namespace MySqlX.XDevAPI
                         }
                         sw.Stop();
 
-                        _waitingCount--;
+                        Interlocked.Decrement(ref _waitingCount);
                         // true if no thread waiting for the session
                         var oneSessionOnlyIsAwaiting = (_waitingCount == 0 && _sessionIdleEvent.WaitOne(0));
 
@@ -273,12 +278,12 @@ namespace MySqlX.XDevAPI
 
 
         /// <summary>
-        /// Returns a session to the idle queue. A session without a connection is not requeued.
-        /// AutoResetEvent wakes a single waiting thread, and only when one is waiting.
+        /// Returns a session to the idle queue. A session without a connection, or one already idle,
+        /// is not requeued. AutoResetEvent wakes a single waiting thread, and only when one is waiting.
         /// </summary>
         internal void ReleaseSession(BaseSession session)
         {
-            if (session.InternalConnection == null)
+            if (session.InternalConnection == null || _idleSessions.Contains((Session)session))
                 return;
 
             _idleSessions.Enqueue((Session)session);

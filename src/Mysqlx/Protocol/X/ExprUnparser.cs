@@ -202,7 +202,9 @@ namespace MySqlX.Protocol.X
             }
             else if (op.Param.Count == 3)
             {
-              return $"({ExprToString(op.Param[0])} {op.Name} {ExprToString(op.Param[1])} {ExprToString(op.Param[2])})";
+              // a range test joins its bounds with AND, as in (a between 1 AND 3)
+              string join = op.Name.EndsWith("between") ? " AND " : " ";
+              return $"({ExprToString(op.Param[0])} {op.Name} {ExprToString(op.Param[1])}{join}{ExprToString(op.Param[2])})";
             }
             else
               throw new NotSupportedException($"Unknown operator call: {op.Name}");

@@ -13,8 +13,7 @@ namespace MySqlX.Protocol.X
 
     public override void SetMetadata()
     {
-      // The column is reported as Double whatever isFloat holds.
-      this.Metadata.Type = ColumnType.Double;
+      this.Metadata.Type = isFloat ? ColumnType.Float : ColumnType.Double;
       ClrValueDecoder = isFloat ? ParseFloat : ParseDouble;
     }
 
