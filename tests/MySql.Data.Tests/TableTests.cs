@@ -32,6 +32,7 @@ namespace MySql.Data.Tests
       Row row = rows.FetchOne();
       Assert.Equal(("cy", 42L), (row["who"], row[1]));
       Assert.Null(rows.FetchOne());
+      Assert.Single(rows.Rows);
 
       Assert.Equal(1, people.Update().Set("age", 50).Where("name = :n").Bind("n", "ben").Execute().RecordsAffected);
       Assert.Equal(2, people.Delete().Where("age >= 41").Execute().RecordsAffected);
