@@ -137,7 +137,7 @@ namespace MySql.Data.MySqlClient
       if (stream != null)
         stream.Close();
 
-      NativeStream3 nativeStream = new NativeStream3();
+      NativeStream nativeStream = new NativeStream();
       nativeStream.Open(owner.Settings, false);
       baseStream = nativeStream;
 

@@ -7,7 +7,7 @@ namespace MySql.Data.MySqlClient
   /// <summary>
   /// The stream to the server, over whichever transport the settings name (TCP, Unix socket, named pipe, shared memory).
   /// </summary>
-  internal class NativeStream3 : Stream
+  internal class NativeStream : Stream
   {
     private Stream baseStream;
 
