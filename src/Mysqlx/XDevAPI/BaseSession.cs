@@ -487,23 +487,23 @@ namespace MySqlX.XDevAPI
     private string GetConnectionOptionKeys(string connectionString)
     {
       var cs = new MySqlConnectionStringBuilder(connectionString);
-      var myset = new List<string[]>();
+      var keyLists = new List<string[]>();
 
       foreach (var item in cs.GetType().GetProperties())
       {
-        foreach (var Attribute in item.GetCustomAttributes(true))
+        foreach (var attribute in item.GetCustomAttributes(true))
         {
-          if (Attribute is MySqlConnectionStringPropertyAttribute)
+          if (attribute is MySqlConnectionStringPropertyAttribute)
           {
             if (item.GetValue(cs) != null)
-              myset.Add(((MySqlConnectionStringPropertyAttribute)Attribute).keys);
+              keyLists.Add(((MySqlConnectionStringPropertyAttribute)attribute).keys);
           }
         }
       }
 
       // Key arrays from every attributed property with a non-null value are flattened, duplicates
       // and empty keys dropped, and joined with commas.
-      return string.Join(",", myset.SelectMany(s => s).Distinct().Where(c => !String.IsNullOrEmpty(c)));
+      return string.Join(",", keyLists.SelectMany(s => s).Distinct().Where(c => !String.IsNullOrEmpty(c)));
     }
 
     /// <summary>
@@ -513,34 +513,34 @@ namespace MySqlX.XDevAPI
     /// </summary>
     private bool HasDefaultOptions(string connectionString)
     {
-      var renset = new DbConnectionStringBuilder { ConnectionString = connectionString };
+      var builder = new DbConnectionStringBuilder { ConnectionString = connectionString };
       List<bool> results = new List<bool>();
-      var resttime = false;
-      var restusage = false;
+      var hasTimeout = false;
+      var hasUsageAdvisor = false;
 
       // check to see if the default options are already set..
-      foreach (string item in renset.Keys)
+      foreach (string item in builder.Keys)
       {
         if (string.Equals(item, "connectiontimeout", StringComparison.OrdinalIgnoreCase))
-          resttime = true;
+          hasTimeout = true;
 
         if (string.Equals(item, "usage advisor", StringComparison.OrdinalIgnoreCase))
-          restusage = true;
+          hasUsageAdvisor = true;
       }
 
-      if (resttime == true)
-        results.Add(!renset.ContainsKey("connectiontimeout"));
+      if (hasTimeout == true)
+        results.Add(!builder.ContainsKey("connectiontimeout"));
       else
-        renset.Add("connectiontimeout", "15");
+        builder.Add("connectiontimeout", "15");
 
-      if (restusage == true)
-        results.Add(!renset.ContainsKey("usage advisor"));
+      if (hasUsageAdvisor == true)
+        results.Add(!builder.ContainsKey("usage advisor"));
       else
-        renset.Add("usage advisor", "false");
+        builder.Add("usage advisor", "false");
 
-      var newchampset = results.Contains(false) ? true : results.Contains(true) && results.Count() > 1 ? true : false;
+      var hasDefaults = results.Contains(false) ? true : results.Contains(true) && results.Count() > 1 ? true : false;
 
-      return newchampset;
+      return hasDefaults;
     }
 
     /// <summary>
@@ -548,15 +548,15 @@ namespace MySqlX.XDevAPI
     /// </summary>
     private string BuildConnectionString(Uri uri, string options, bool includePassword)
     {
-      var renset = new DbConnectionStringBuilder();
-      renset["server"] = uri.Host;
+      var builder = new DbConnectionStringBuilder();
+      builder["server"] = uri.Host;
 
       // Check if extra arguments are included.
       if (!string.IsNullOrWhiteSpace(options))
       {
         var extra = new DbConnectionStringBuilder { ConnectionString = options };
         foreach (string key in extra.Keys)
-          renset[key] = extra[key];
+          builder[key] = extra[key];
       }
 
       // The password is always set last.
@@ -565,20 +565,20 @@ namespace MySqlX.XDevAPI
         // A null value removes the key from the builder. So user info without ':' drops any
         // password that came in through options.
         bool setPass = !string.IsNullOrWhiteSpace(uri.UserInfo) && uri.UserInfo.IndexOf(':') > -1;
-        renset["password"] = setPass ? uri.UserInfo.Substring(uri.UserInfo.IndexOf(':') + 1) : null;
+        builder["password"] = setPass ? uri.UserInfo.Substring(uri.UserInfo.IndexOf(':') + 1) : null;
       }
 
-      return renset.ConnectionString;
+      return builder.ConnectionString;
     }
 
     private string RemoveEmptyOptions(string connectionString)
     {
-      var renset = new DbConnectionStringBuilder { ConnectionString = connectionString };
+      var builder = new DbConnectionStringBuilder { ConnectionString = connectionString };
       // Keys whose value is null or whitespace are dropped. The result always ends with ';', and
       // empty input gives ";".
-      var pairs = renset.Keys.Cast<string>()
-                        .Where(key => !string.IsNullOrWhiteSpace(renset[key]?.ToString()))
-                        .Select(key => string.Format("{0}={1}", key, renset[key]));
+      var pairs = builder.Keys.Cast<string>()
+                        .Where(key => !string.IsNullOrWhiteSpace(builder[key]?.ToString()))
+                        .Select(key => string.Format("{0}={1}", key, builder[key]));
       return string.Join(";", pairs) + ";";
     }
 
@@ -596,55 +596,55 @@ namespace MySqlX.XDevAPI
     /// </summary>
     private XServer ParseServer(string server, bool isBracketed, int defaultPort = -1, int defaultPriority = -1)
     {
-      var xS = isBracketed ? server.Split(':') : server.Split(new[] { ':', ',' });
+      var parts = isBracketed ? server.Split(':') : server.Split(new[] { ':', ',' });
       if (isBracketed)
       {
         // Check if IP format is like [XX1.XX2.XX3.XX4]
         if (server.EndsWith("]"))
-          xS = new string[] { server, "" };
+          parts = new string[] { server, "" };
 
         else if (server.EndsWith("]:"))
-          xS = new string[] { server + ",", "" };
+          parts = new string[] { server + ",", "" };
 
         // Check if IP format is like [XX1.XX2.XX3.XX4]:PORT and automatically add priority to 100
         else if (server.EndsWith("]:" + defaultPort) && defaultPort != -1)
-          xS = new string[] { server, "", "100" };
+          parts = new string[] { server, "", "100" };
 
         // Check if IP format is like [XX1.XX2.XX3.XX4]:PORT,Priority
         else if (server.Contains("]:"))
-          xS = new string[] { server.Split(',')[0], "", server.Split(',')[1] };
+          parts = new string[] { server.Split(',')[0], "", server.Split(',')[1] };
 
         // Check if IP format is like [XX1.XX2.XX3.XX4],Priority
         else if (server.Contains("],"))
-          xS = new string[] { server.Split(',')[0], "", server.Split(',')[1] };
+          parts = new string[] { server.Split(',')[0], "", server.Split(',')[1] };
       }
       else if (server.EndsWith($":{defaultPort}") && defaultPort != -1)
-        xS = new string[] { server, defaultPriority.ToString() };
+        parts = new string[] { server, defaultPriority.ToString() };
 
-      return new XServer(host: xS[0].EndsWith("]") && isBracketed ? xS[0].Replace("[", "").Replace("]", "") : xS[0],
-                         port: int.TryParse(xS[1].Trim('[', ']'), out int portOut) ? portOut : defaultPort,
-                         priority: xS.Length == 3 && int.TryParse(xS[2].Trim('[', ']'), out int priorityOut) && !isBracketed ? priorityOut : defaultPriority);
+      return new XServer(host: parts[0].EndsWith("]") && isBracketed ? parts[0].Replace("[", "").Replace("]", "") : parts[0],
+                         port: int.TryParse(parts[1].Trim('[', ']'), out int portOut) ? portOut : defaultPort,
+                         priority: parts.Length == 3 && int.TryParse(parts[2].Trim('[', ']'), out int priorityOut) && !isBracketed ? priorityOut : defaultPriority);
     }
 
     private string GetDefaultOptionKeys(string connectionString)
     {
-      var myxset = new List<string[]>();
+      var keyLists = new List<string[]>();
 
       foreach (var item in new MySqlConnectionStringBuilder(null).GetType().GetProperties())
       {
-        foreach (var Attribute in item.GetCustomAttributes(true))
+        foreach (var attribute in item.GetCustomAttributes(true))
         {
-          if (Attribute is MySqlConnectionStringPropertyAttribute)
+          if (attribute is MySqlConnectionStringPropertyAttribute)
           {
             // A fresh builder made from null is read, so only properties that have a value by
             // default count.
             if (item.GetValue(new MySqlConnectionStringBuilder(null)) != null)
-              myxset.Add(((MySqlConnectionStringPropertyAttribute)Attribute).keys);
+              keyLists.Add(((MySqlConnectionStringPropertyAttribute)attribute).keys);
           }
         }
       }
 
-      return string.Join(",", myxset.SelectMany(s => s).Distinct().Where(c => !string.IsNullOrEmpty(c)));
+      return string.Join(",", keyLists.SelectMany(s => s).Distinct().Where(c => !string.IsNullOrEmpty(c)));
     }
 
     /// <summary>

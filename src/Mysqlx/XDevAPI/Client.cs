@@ -76,10 +76,10 @@ namespace MySqlX.XDevAPI
 
         // This method is only to check pooling using an existing harness and sample. 
         // It should not be used.
-        private void StartSessions(object a)
+        private void StartSessions(object state)
         {
-            var eSessions = (List<Session>)a;
-            foreach (var s in eSessions)
+            var sessions = (List<Session>)state;
+            foreach (var s in sessions)
                 _idleSessions.Enqueue(s);
         }
 
@@ -178,14 +178,14 @@ namespace MySqlX.XDevAPI
                         if (session != null && session.InternalClosed)
                         {
 
-                            Session ns;
+                            Session newSession;
                             session = DiscardSession(session);
-                            if ((ns = CreatePooledSession()) != null)
+                            if ((newSession = CreatePooledSession()) != null)
                             {
                                 if (oneSessionOnlyIsAwaiting)
                                     _sessionIdleEvent.Set();
 
-                                session = ns;
+                                session = newSession;
                             }
 
                         }

@@ -16,8 +16,8 @@ namespace MySql.Data.Common
 
     private static SslProtocols[] SupportedProtocols = new SslProtocols[] { SslProtocols.Tls12, SslProtocols.Tls11 };
     private static Dictionary<string, SslProtocols> ProtocolsMapping = new Dictionary<string, System.Security.Authentication.SslProtocols>();
-    private static Dictionary<string, int> CiphersMapping = new Dictionary<string, int>();
-    private static object HashCipherLock = new object();
+    private static Dictionary<string, int> ProtocolIndexMapping = new Dictionary<string, int>();
+    private static object MappingLock = new object();
 
     public Ssl(MySqlConnectionStringBuilder settings)
     {
@@ -97,11 +97,11 @@ namespace MySql.Data.Common
       string key = connectionString ?? string.Empty;
       SslProtocols sslProtocol;
       int protocolIndex = 0;
-      lock (HashCipherLock)
+      lock (MappingLock)
       {
         if (!ProtocolsMapping.TryGetValue(key, out sslProtocol))
         {
-          if (!CiphersMapping.TryGetValue(key, out protocolIndex))
+          if (!ProtocolIndexMapping.TryGetValue(key, out protocolIndex))
           {
             protocolIndex = 0;
           }
@@ -112,19 +112,19 @@ namespace MySql.Data.Common
       try
       {
         sslStream.AuthenticateAsClient(this.settings.Server, clientCertificates, sslProtocol, false);
-        lock (HashCipherLock)
+        lock (MappingLock)
         {
           ProtocolsMapping[key] = sslProtocol;
         }
       }
       catch (Exception exception)
       {
-        lock (HashCipherLock)
+        lock (MappingLock)
         {
           ProtocolsMapping.Remove(key);
           if (protocolIndex + 1 < SupportedProtocols.Length)
           {
-            CiphersMapping[key] = protocolIndex + 1;
+            ProtocolIndexMapping[key] = protocolIndex + 1;
           }
         }
         throw new MySqlException("SSL Connection error.", exception);

@@ -12,7 +12,7 @@ namespace MySql.Data.MySqlClient
 	public sealed class MySqlException : DbException
 	{
 		// Private members
-		private readonly int _isTransient;
+		private readonly int _number;
 		/// <summary>
 		/// Set only by the constructor that takes isFatal; every other constructor leaves it false.
 		/// </summary>
@@ -68,7 +68,7 @@ namespace MySql.Data.MySqlClient
 		/// <param name="inner">Inner exception to store with the error.</param>
 		internal MySqlException( string msg, int errno, Exception inner) : base( msg, inner )
 		{
-			_isTransient = errno;
+			_number = errno;
 		}
 
 		/// <summary>
@@ -78,7 +78,7 @@ namespace MySql.Data.MySqlClient
 		/// <param name="errno">MySql error number generating this exception.</param>
 		internal MySqlException( string msg, int errno ) : base( msg )
 		{
-			_isTransient = errno;
+			_number = errno;
 		}
 
 		/// <summary>
@@ -116,7 +116,7 @@ namespace MySql.Data.MySqlClient
 		/// </summary>
 		public int Number
 		{
-			get { return _errorCode != 0 ? (int)_errorCode : _isTransient; }
+			get { return _errorCode != 0 ? (int)_errorCode : _number; }
 		}
 
 		/// <summary>

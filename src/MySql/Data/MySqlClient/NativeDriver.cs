@@ -98,11 +98,11 @@ namespace MySql.Data.MySqlClient
         if (read)
           packet = stream.ReadPacket();
 
-        var invoker = OkPacket.Parse(packet);
-        warnings = (int)invoker.WarningCount;
+        var ok = OkPacket.Parse(packet);
+        warnings = (int)ok.WarningCount;
         // A statement without an insert id leaves the last one in place instead of clearing it.
-        if (invoker.LastInsertId > 0)
-          owner.lastInsertId = (long)invoker.LastInsertId;
+        if (ok.LastInsertId > 0)
+          owner.lastInsertId = (long)ok.LastInsertId;
       }
       catch (MySqlException ex)
       {
@@ -147,21 +147,21 @@ namespace MySql.Data.MySqlClient
       // read off the welcome packet and parse out it's values
       packet = stream.ReadPacket();
 
-      var invoker = HandshakeData.Parse(packet);
-      version = invoker.Version;
-      encryptionSeed = invoker.Seed;
+      var handshake = HandshakeData.Parse(packet);
+      version = handshake.Version;
+      encryptionSeed = handshake.Seed;
 
       // Only servers newer than 5.0 send this extra byte; 5.0 and older go straight to the thread
       // id.
       if (version.Major > 5 || (version.Major == 5 && version.Minor > 0))
         packet.ReadByte();  // advance the byte for that stmt prepare byte budget thing
 
-      threadId = (int)invoker.ConnectionId;
-      serverStatus = (ServerStatusFlags)invoker.ServerStatusFlags;
-      serverCaps = invoker.ServerCapabilities;
+      threadId = (int)handshake.ConnectionId;
+      serverStatus = (ServerStatusFlags)handshake.ServerStatusFlags;
+      serverCaps = handshake.ServerCapabilities;
 
-      if (!string.IsNullOrEmpty(invoker.AuthenticationPlugin))
-        owner.PluginAuthenticationName = invoker.AuthenticationPlugin;
+      if (!string.IsNullOrEmpty(handshake.AuthenticationPlugin))
+        owner.PluginAuthenticationName = handshake.AuthenticationPlugin;
     }
 
     private void SetConnectionFlags(ClientFlags newFlags) => flags |= newFlags;

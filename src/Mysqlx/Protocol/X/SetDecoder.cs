@@ -12,11 +12,11 @@ namespace MySqlX.Protocol.X
     /// <summary>
     /// The members joined by commas: each is a length-prefixed string, and a single byte 1 is the empty set.
     /// </summary>
-    private object ParseSet(byte[] a)
+    private object ParseSet(byte[] value)
     {
-      if (a.Length == 1 && a[0] == 1)
+      if (value.Length == 1 && value[0] == 1)
         return string.Empty;
-      var input = new CodedInputStream(a);
+      var input = new CodedInputStream(value);
       var values = new System.Collections.Generic.List<string>();
       while (!input.IsAtEnd)
         values.Add(strEncoding.GetString(input.ReadBytes().ToByteArray()));

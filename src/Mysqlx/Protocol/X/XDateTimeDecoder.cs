@@ -15,7 +15,7 @@ namespace MySqlX.Protocol.X
     /// <summary>
     /// Year, month and day, then hours, minutes, seconds and microseconds where given, each a varint.
     /// </summary>
-    public object ValueDecoder(byte[] bytes)
+    public object ParseDateTime(byte[] bytes)
     {
       var input = new CodedInputStream(bytes);
       int[] parts = new int[7];
@@ -26,7 +26,7 @@ namespace MySqlX.Protocol.X
     public override void SetMetadata()
     {
       Metadata.Type = GetColumnType();
-      ClrValueDecoder = ValueDecoder;
+      ClrValueDecoder = ParseDateTime;
     }
   }
 }

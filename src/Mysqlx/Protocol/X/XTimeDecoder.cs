@@ -9,7 +9,7 @@ namespace MySqlX.Protocol.X
     /// <summary>
     /// A sign byte (1 for negative), then hours, minutes, seconds and microseconds where given, each a varint.
     /// </summary>
-    public object ValueDecoder(byte[] bytes)
+    public object ParseTime(byte[] bytes)
     {
       var input = new CodedInputStream(bytes, 1, bytes.Length - 1);
       long[] parts = new long[4];
@@ -22,7 +22,7 @@ namespace MySqlX.Protocol.X
     public override void SetMetadata()
     {
       Metadata.Type = MySql.Data.MySqlClient.X.XDevAPI.Common.ColumnType.Time;
-      ClrValueDecoder = ValueDecoder;
+      ClrValueDecoder = ParseTime;
     }
   }
 }
