@@ -123,7 +123,7 @@ namespace MySqlX.XDevAPI
         throw new ArgumentNullException("Connection string can not be empty.");
       Settings = new MySqlXConnectionStringBuilder(connectionString);
 
-      _client = client as Client;
+      _client = client;
       Open();
     }
 
@@ -135,7 +135,7 @@ namespace MySqlX.XDevAPI
       var connectionString = ParseConnectionData(connectionData.ToString());
       Settings = new MySqlXConnectionStringBuilder(connectionString);
 
-      _client = client as Client;
+      _client = client;
       Open();
     }
 
@@ -681,7 +681,7 @@ namespace MySqlX.XDevAPI
     private Schema GetSchemaFromRow(Row row)
     {
       // Here column 1 is read as a byte array, and only its first byte is checked for 1.
-      if (((byte[])row.Values[1])[0] == (byte)1)
+      if (((byte[])row.Values[1])[0] == 1)
         return new Schema(this, (string)row.Values[0], true);
       return new Schema(this, (string)row.Values[0], false);
     }

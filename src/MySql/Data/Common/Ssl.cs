@@ -90,8 +90,7 @@ namespace MySql.Data.Common
 
     public MySqlStream StartSSL(ref Stream baseStream, Encoding encoding, string connectionString)
     {
-      RemoteCertificateValidationCallback remoteCertificateValidationCallback = this.ServerCheckValidation;
-      SslStream sslStream = new SslStream(baseStream, false, remoteCertificateValidationCallback, null);
+      SslStream sslStream = new SslStream(baseStream, false, this.ServerCheckValidation, null);
       X509CertificateCollection clientCertificates = this.GetClientCertificates();
 
       string key = connectionString ?? string.Empty;

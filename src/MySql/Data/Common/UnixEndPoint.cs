@@ -31,7 +31,7 @@ namespace MySql.Data.Common
       SocketAddress socketAddress = new SocketAddress(AddressFamily.Unix, num + 3);
       for (int index = 0; index < num; ++index)
         socketAddress[2 + index] = bytes[index];
-      socketAddress[2 + num] = (byte)0;
+      socketAddress[2 + num] = 0;
       return socketAddress;
     }
   }

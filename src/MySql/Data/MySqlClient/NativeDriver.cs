@@ -99,7 +99,7 @@ namespace MySql.Data.MySqlClient
           packet = stream.ReadPacket();
 
         var ok = OkPacket.Parse(packet);
-        warnings = (int)ok.WarningCount;
+        warnings = ok.WarningCount;
         // A statement without an insert id leaves the last one in place instead of clearing it.
         if (ok.LastInsertId > 0)
           owner.lastInsertId = (long)ok.LastInsertId;
@@ -364,7 +364,7 @@ namespace MySql.Data.MySqlClient
       insertedId = packet.ReadFieldLength();
       serverStatus = (ServerStatusFlags)packet.ReadInteger(2);           // server status
 
-      return (int)packet.ReadInteger(2);           // warnings
+      return packet.ReadInteger(2);           // warnings
     }
 
     // Reads a result's header: its column count, or 0 for an OK packet, whose counts are returned.

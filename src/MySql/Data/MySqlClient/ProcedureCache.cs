@@ -28,7 +28,7 @@ namespace MySql.Data.MySqlClient
     /// </summary>
     public ProcedureCache(int size)
     {
-      cache = new Dictionary<int, ProcedureCacheEntry>((int)(size * 2));
+      cache = new Dictionary<int, ProcedureCacheEntry>(size * 2);
       queue = new Queue<int>(size);
       maxSize = size;
     }

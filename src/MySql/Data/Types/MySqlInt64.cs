@@ -82,8 +82,7 @@ namespace MySql.Data.Types
       // checks, so an unsigned 0xFFFFFFFFFFFFFFFF comes back as -1.
       if (length == -1)
       {
-        UInt64 ul = packet.ReadULong(8);
-        return new MySqlInt64(unchecked((Int64)ul));
+        return new MySqlInt64(unchecked((Int64)packet.ReadULong(8)));
       }
       return new MySqlInt64(Int64.Parse(packet.ReadString(length), CultureInfo.InvariantCulture));
     }

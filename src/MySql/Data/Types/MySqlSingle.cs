@@ -92,12 +92,10 @@ namespace MySql.Data.Types
       {
         byte[] buffer = new byte[4];
         packet.Read(buffer, 0, 4);
-        Single f = BitConverter.ToSingle( buffer, 0 );
-        return new MySqlSingle( f );
+        return new MySqlSingle(BitConverter.ToSingle(buffer, 0));
       }
 
-      string text = packet.ReadString(length);
-      return new MySqlSingle(Single.Parse(text, CultureInfo.InvariantCulture));
+      return new MySqlSingle(Single.Parse(packet.ReadString(length), CultureInfo.InvariantCulture));
     }
 
     void IMySqlValue.SkipValue(MySqlPacket packet) 

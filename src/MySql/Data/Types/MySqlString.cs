@@ -47,7 +47,7 @@ namespace MySql.Data.Types
 
     public string Value 
     {
-      get { return _value as string; }
+      get { return _value; }
     }
 
     Type IMySqlValue.SystemType 
@@ -124,8 +124,7 @@ namespace MySql.Data.Types
             typename == "LONGBLOB" ||
             typename.IndexOf("BINARY") != -1) 
         {
-          Type t = typeof(Byte);
-          row["DATATYPE"] = t.MakeArrayType();
+          row["DATATYPE"] = typeof(Byte).MakeArrayType();
         }
       }
     }

@@ -62,12 +62,12 @@ namespace MySqlX.XDevAPI.Relational
               // Bytes columns with content type 1 or 3 and a trailing zero byte are always decoded
               // as strings, even when dumping.
               if ((columnInfo[i].ContentType == 1 || columnInfo[i].ContentType == 3) && (data.Length > 0 && data[data.Length - 1] == 0x00))
-                values[i] = (string)new XProtocolEncoder(encoding).ParseValue(data, columnInfo[i].ColumnType);
+                values[i] = new XProtocolEncoder(encoding).ParseValue(data, columnInfo[i].ColumnType);
               else if (dumping)
                 values[i] = data;
               else
               {
-                values[i] = (string)new XProtocolEncoder(encoding).ParseValue(data, columnInfo[i].ColumnType);
+                values[i] = new XProtocolEncoder(encoding).ParseValue(data, columnInfo[i].ColumnType);
               }
               break;
             case ColumnType.Time:
