@@ -206,10 +206,10 @@ namespace MySql.Data.MySqlClient
         {
             byte[] data = cache.ToArray();
             byte sequence = data[3];
-            for (int offset = 0; offset < data.Length; offset += 0xffffff)
+            for (int offset = 0; offset < data.Length; offset += MySqlStream.MaxPayload)
             {
                 cache.SetLength(0);
-                cache.Write(data, offset, Math.Min(0xffffff, data.Length - offset));
+                cache.Write(data, offset, Math.Min(MySqlStream.MaxPayload, data.Length - offset));
                 MemoryStream compressed = CompressCache();
                 MemoryStream payload = compressed ?? cache;
                 int unCompressedLength = compressed == null ? 0 : (int)cache.Length;

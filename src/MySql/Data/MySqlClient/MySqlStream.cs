@@ -10,7 +10,7 @@ namespace MySql.Data.MySqlClient
   /// </summary>
   internal class MySqlStream
   {
-    private const int MaxPayload = 0xffffff;
+    internal const int MaxPayload = 0xffffff;
     private Stream stream;
     private readonly Encoding encoding;
 

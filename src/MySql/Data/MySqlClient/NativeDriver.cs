@@ -184,8 +184,8 @@ namespace MySql.Data.MySqlClient
         MySqlPacket resetPacket = owner.CreateAuthResetPacket();
         SendPacket(resetPacket);
         MySqlPacket resetResponse = ReadPacket();
-        byte resetMarker = resetResponse.PeekByte();
-        if (resetMarker != 0xFE && resetMarker != 0x00)
+        var resetMarker = (AuthenticationMarker)resetResponse.PeekByte();
+        if (resetMarker != AuthenticationMarker.FURTHER_DATA && resetMarker != AuthenticationMarker.OK)
           return;
       }
 
